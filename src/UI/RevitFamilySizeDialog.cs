@@ -341,7 +341,7 @@ _searchBox = searchBox;
         {
             int count = rows.Count();
             long totalBytes = rows.Where(r => r.SizeBytes >= 0).Sum(r => r.SizeBytes);
-            _summary.Text = string.Format("Families: {0}    Total Size: {1}", count, ToReadableSize(totalBytes));
+            _summary.Text = string.Format("Families: {0}    Total Size: {1}", count, CmdRevitFamilySize.ToReadableSize(totalBytes));
         }
 
         /// <summary>
@@ -600,29 +600,6 @@ _searchBox = searchBox;
             dlg.Content = panel;
             dlg.ShowDialog();
             return result;
-        }
-
-        /// <summary>
-        /// Divides by 1024 until the value is below 1024 or the unit reaches GB, then prints up to
-        /// two decimals. Examples: 1536 gives "1.5 KB", 1048576 gives "1 MB", 0 gives "0 B", and
-        /// five terabytes stays in GB as "5120 GB". A negative value gives "N/A".
-        /// </summary>
-        private static string ToReadableSize(long bytes)
-        {
-            if (bytes < 0)
-                return "N/A";
-
-            string[] sizes = { "B", "KB", "MB", "GB" };
-            double size = bytes;
-            int order = 0;
-
-            while (size >= 1024 && order < sizes.Length - 1)
-            {
-                size /= 1024;
-                order++;
-            }
-
-            return string.Format("{0:0.##} {1}", size, sizes[order]);
         }
     }
 }

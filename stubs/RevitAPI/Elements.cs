@@ -1,0 +1,294 @@
+// Stand-in for the Revit API (RevitAPI.dll): ids, elements, categories and parameters of the in-memory
+// document.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>Compares by value and prints its integer.</summary>
+    public class ElementId : IEquatable<ElementId>
+    {
+        public ElementId(long id) { Value = id; }
+        public ElementId(BuiltInCategory category) { Value = (long)category; }
+
+        public static ElementId InvalidElementId { get; } = new ElementId(-1L);
+
+        public long Value { get; }
+
+        public bool Equals(ElementId other) => !ReferenceEquals(other, null) && other.Value == Value;
+        public override bool Equals(object obj) => Equals(obj as ElementId);
+        public override int GetHashCode() => Value.GetHashCode();
+        public override string ToString() => Value.ToString();
+
+        public static bool operator ==(ElementId a, ElementId b) => ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b);
+        public static bool operator !=(ElementId a, ElementId b) => !(a == b);
+    }
+
+    public class WorksetId : IEquatable<WorksetId>
+    {
+        public WorksetId(int id) { IntegerValue = id; }
+
+        public int IntegerValue { get; }
+
+        public bool Equals(WorksetId other) => !ReferenceEquals(other, null) && other.IntegerValue == IntegerValue;
+        public override bool Equals(object obj) => Equals(obj as WorksetId);
+        public override int GetHashCode() => IntegerValue;
+        public override string ToString() => IntegerValue.ToString();
+
+        public static bool operator ==(WorksetId a, WorksetId b) => ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b);
+        public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
+    }
+
+    public enum BuiltInCategory
+    {
+        OST_Walls = -2000011,
+        OST_Grids = -2000220,
+        OST_Dimensions = -2000260,
+        OST_Views = -2000279,
+        OST_TitleBlocks = -2000280
+    }
+
+    public enum BuiltInParameter
+    {
+        DATUM_TEXT = -1002500
+    }
+
+    public enum CategoryType
+    {
+        Invalid,
+        Model,
+        Annotation,
+        Internal,
+        AnalyticalModel
+    }
+
+    public class Category
+    {
+        private static readonly Dictionary<BuiltInCategory, string> Names = new Dictionary<BuiltInCategory, string>
+        {
+            { BuiltInCategory.OST_Walls, "Walls" },
+            { BuiltInCategory.OST_Grids, "Grids" },
+            { BuiltInCategory.OST_Dimensions, "Dimensions" },
+            { BuiltInCategory.OST_Views, "Views" },
+            { BuiltInCategory.OST_TitleBlocks, "Title Blocks" }
+        };
+
+        private Category(BuiltInCategory bic) { BuiltInCategory = bic; }
+
+        public BuiltInCategory BuiltInCategory { get; }
+        public ElementId Id => new ElementId(BuiltInCategory);
+        public string Name => Names[BuiltInCategory];
+        public CategoryType CategoryType => BuiltInCategory == BuiltInCategory.OST_Walls ? CategoryType.Model : CategoryType.Annotation;
+        public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
+
+        internal static IEnumerable<Category> All => Names.Keys.Select(k => new Category(k));
+
+        public static Category GetCategory(Document document, BuiltInCategory categoryId) =>
+            Names.ContainsKey(categoryId) ? new Category(categoryId) : null;
+    }
+
+    public class Categories : IEnumerable
+    {
+        public IEnumerator GetEnumerator() => Category.All.GetEnumerator();
+    }
+
+    public class Settings
+    {
+        public Categories Categories { get; } = new Categories();
+    }
+
+    public enum StorageType
+    {
+        None,
+        Integer,
+        Double,
+        String,
+        ElementId
+    }
+
+    public class Definition
+    {
+        internal Definition(string name) { Name = name; }
+        public string Name { get; }
+    }
+
+    /// <summary>A string parameter that reads and writes through its element.</summary>
+    public class Parameter
+    {
+        private readonly Func<string> _get;
+        private readonly Action<string> _set;
+
+        internal Parameter(string name, Func<string> get, Action<string> set)
+        {
+            Definition = new Definition(name);
+            _get = get;
+            _set = set;
+        }
+
+        public Definition Definition { get; }
+        public StorageType StorageType => StorageType.String;
+        public string AsString() => _get();
+        public string AsValueString() => _get();
+
+        public bool Set(string value)
+        {
+            _set(value);
+            return true;
+        }
+    }
+
+    public class ParameterSet : IEnumerable
+    {
+        private readonly List<Parameter> _items;
+        internal ParameterSet(IEnumerable<Parameter> items) { _items = items.ToList(); }
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class Element
+    {
+        private string _name;
+
+        internal Element(Document document, string name)
+        {
+            Document = document;
+            _name = name ?? string.Empty;
+            document.Add(this);
+        }
+
+        public Document Document { get; }
+        public ElementId Id { get; internal set; }
+        public WorksetId WorksetId { get; } = new WorksetId(0);
+        public virtual Category Category => null;
+        public virtual Location Location => null;
+
+        public virtual string Name
+        {
+            get { return _name; }
+            set
+            {
+                if (string.IsNullOrWhiteSpace(value))
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("The name cannot be empty.");
+                string old = _name;
+                Document.Modify(() => _name = value, () => _name = old);
+            }
+        }
+
+        public ParameterSet Parameters => new ParameterSet(GetParameters().Values);
+
+        public Parameter LookupParameter(string name)
+        {
+            GetParameters().TryGetValue(name, out var p);
+            return p;
+        }
+
+        public Parameter get_Parameter(BuiltInParameter parameterId) =>
+            parameterId == BuiltInParameter.DATUM_TEXT && this is Grid ? LookupParameter("Name") : null;
+
+        public virtual BoundingBoxXYZ get_BoundingBox(View view) => null;
+
+        private Dictionary<string, Parameter> GetParameters() => new Dictionary<string, Parameter>
+        {
+            { "Name", new Parameter("Name", () => Name, v => Name = v) }
+        };
+
+        internal static BoundingBoxXYZ BoxOf(params XYZ[] points) => new BoundingBoxXYZ
+        {
+            Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
+            Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z))
+        };
+    }
+
+    public class ElementType : Element
+    {
+        internal ElementType(Document document, string familyName, string name) : base(document, name)
+        {
+            FamilyName = familyName;
+        }
+
+        public string FamilyName { get; }
+    }
+
+    public abstract class Location
+    {
+    }
+
+    public class LocationCurve : Location
+    {
+        internal LocationCurve(Curve curve) { Curve = curve; }
+        public Curve Curve { get; }
+    }
+
+    public class Grid : Element
+    {
+        private Grid(Document document, Curve curve, string name) : base(document, name) { Curve = curve; }
+
+        public Curve Curve { get; }
+        public override Category Category => Category.GetCategory(Document, BuiltInCategory.OST_Grids);
+
+        public static Grid Create(Document document, Line line) =>
+            new Grid(document, line, (document.OfType<Grid>().Count() + 1).ToString());
+
+        public override BoundingBoxXYZ get_BoundingBox(View view) => BoxOf(Curve.GetEndPoint(0), Curve.GetEndPoint(1));
+    }
+
+    public class Wall : Element
+    {
+        private readonly LocationCurve _location;
+
+        private Wall(Document document, Curve curve) : base(document, "Basic Wall") { _location = new LocationCurve(curve); }
+
+        public override Location Location => _location;
+        public override Category Category => Category.GetCategory(Document, BuiltInCategory.OST_Walls);
+
+        public static Wall Create(Document document, Curve curve, ElementId levelId, bool structural) => new Wall(document, curve);
+
+        public override BoundingBoxXYZ get_BoundingBox(View view) =>
+            BoxOf(_location.Curve.GetEndPoint(0), _location.Curve.GetEndPoint(1));
+    }
+
+    /// <summary>
+    /// A loaded family. Stand-in only: the public constructor loads it into the document, editable
+    /// or not (a system or in-place family is not).
+    /// </summary>
+    public class Family : Element
+    {
+        public Family(Document document, string name, bool isEditable) : base(document, name) { IsEditable = isEditable; }
+
+        public bool IsEditable { get; }
+    }
+
+    public class Reference
+    {
+        public Reference(Element element) { ElementId = element.Id; }
+        public ElementId ElementId { get; }
+    }
+
+    public class ReferenceArray : IEnumerable
+    {
+        private readonly List<Reference> _items = new List<Reference>();
+        public int Size => _items.Count;
+        public void Append(Reference reference) => _items.Add(reference);
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class ElementSet
+    {
+    }
+
+    public class Dimension : Element
+    {
+        internal Dimension(Document document, View view, Line line, ReferenceArray references) : base(document, string.Empty)
+        {
+            View = view;
+            Curve = line;
+            References = references;
+        }
+
+        public View View { get; }
+        public Curve Curve { get; }
+        public ReferenceArray References { get; }
+        public override Category Category => Category.GetCategory(Document, BuiltInCategory.OST_Dimensions);
+    }
+}

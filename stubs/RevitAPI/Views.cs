@@ -1,0 +1,218 @@
+// Stand-in for the Revit API (RevitAPI.dll): views, sheets and the view settings the add-in touches.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType
+    {
+        Undefined,
+        FloorPlan,
+        CeilingPlan,
+        Elevation,
+        ThreeD,
+        Schedule,
+        DrawingSheet,
+        ProjectBrowser,
+        Report,
+        DraftingView,
+        Legend,
+        SystemBrowser,
+        EngineeringPlan,
+        AreaPlan,
+        Section,
+        Detail,
+        Walkthrough,
+        Rendering,
+        Internal
+    }
+
+    public enum ViewFamily
+    {
+        Invalid,
+        ThreeDimensional
+    }
+
+    public enum DisplayStyle
+    {
+        Undefined,
+        Wireframe,
+        HLR,
+        Shading
+    }
+
+    public class View : Element
+    {
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> _overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+
+        /// <summary>A plan looks down the Z axis with Y up; other views set their own directions.</summary>
+        internal View(Document document, string name, ViewType viewType) : base(document, name)
+        {
+            ViewType = viewType;
+        }
+
+        public ViewType ViewType { get; }
+        public bool IsTemplate { get; internal set; }
+        public XYZ ViewDirection { get; internal set; } = XYZ.BasisZ;
+        public XYZ UpDirection { get; internal set; } = XYZ.BasisY;
+        public override Category Category => Category.GetCategory(Document, BuiltInCategory.OST_Views);
+
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
+        {
+            _overrides.TryGetValue(elementId, out var old);
+            Document.Modify(() => _overrides[elementId] = overrideGraphicSettings, () => _overrides[elementId] = old ?? new OverrideGraphicSettings());
+        }
+    }
+
+    public class View3D : View
+    {
+        private DisplayStyle _displayStyle = DisplayStyle.HLR;
+        private BoundingBoxXYZ _sectionBox;
+
+        private View3D(Document document, string name) : base(document, name, ViewType.ThreeD)
+        {
+            ViewDirection = new XYZ(-1, 1, -1).Normalize();
+            UpDirection = new XYZ(1, -1, 2).Normalize();
+        }
+
+        public DisplayStyle DisplayStyle
+        {
+            get { return _displayStyle; }
+            set { var old = _displayStyle; Document.Modify(() => _displayStyle = value, () => _displayStyle = old); }
+        }
+
+        public bool IsSectionBoxActive { get; set; }
+
+        public void SetSectionBox(BoundingBoxXYZ boundingBox)
+        {
+            var old = _sectionBox;
+            Document.Modify(() => _sectionBox = boundingBox, () => _sectionBox = old);
+        }
+
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
+        {
+            if (!(document.GetElement(viewFamilyTypeId) is ViewFamilyType t) || t.ViewFamily != ViewFamily.ThreeDimensional)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The view family type is not a 3D view type.");
+            return new View3D(document, "{3D}");
+        }
+    }
+
+    public class ViewSheet : View
+    {
+        private readonly HashSet<ElementId> _placedViews = new HashSet<ElementId>();
+
+        private ViewSheet(Document document) : base(document, "Unnamed", ViewType.DrawingSheet) { }
+
+        public string SheetNumber { get; set; }
+
+        public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(_placedViews);
+
+        public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
+        {
+            var sheet = new ViewSheet(document);
+            sheet.SheetNumber = "A" + document.OfType<ViewSheet>().Count();
+            return sheet;
+        }
+    }
+
+    public class ScheduleSheetInstance : Element
+    {
+        internal ScheduleSheetInstance(Document document, ElementId scheduleId) : base(document, string.Empty)
+        {
+            ScheduleId = scheduleId;
+        }
+
+        public ElementId ScheduleId { get; }
+    }
+
+    public class ViewFamilyType : ElementType
+    {
+        internal ViewFamilyType(Document document, string name, ViewFamily viewFamily) : base(document, "View Family Type", name)
+        {
+            ViewFamily = viewFamily;
+        }
+
+        public ViewFamily ViewFamily { get; }
+
+        public ElementType Duplicate(string name) => new ViewFamilyType(Document, name, ViewFamily);
+    }
+
+    public class Color
+    {
+        public Color(byte red, byte green, byte blue)
+        {
+            Red = red;
+            Green = green;
+            Blue = blue;
+        }
+
+        public byte Red { get; }
+        public byte Green { get; }
+        public byte Blue { get; }
+    }
+
+    public class OverrideGraphicSettings
+    {
+        public Color ProjectionLineColor { get; private set; }
+        public Color SurfaceForegroundPatternColor { get; private set; }
+        public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+
+        public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) { SurfaceForegroundPatternId = fillPatternId; return this; }
+    }
+
+    public class FillPattern
+    {
+        internal FillPattern(bool isSolidFill) { IsSolidFill = isSolidFill; }
+        public bool IsSolidFill { get; }
+    }
+
+    public class FillPatternElement : Element
+    {
+        private readonly FillPattern _pattern;
+        internal FillPatternElement(Document document, string name, bool isSolidFill) : base(document, name) { _pattern = new FillPattern(isSolidFill); }
+        public FillPattern GetFillPattern() => _pattern;
+    }
+
+    public class RevitLinkInstance : Element
+    {
+        internal RevitLinkInstance(Document document, string name) : base(document, name) { }
+    }
+
+    public enum WorksetKind
+    {
+        OtherWorkset,
+        UserWorkset
+    }
+
+    public class Workset
+    {
+        internal Workset(WorksetId id, string name, WorksetKind kind) { Id = id; Name = name; Kind = kind; }
+        public WorksetId Id { get; }
+        public string Name { get; }
+        public WorksetKind Kind { get; }
+    }
+
+    /// <summary>A document here is not workshared, so it holds no user worksets.</summary>
+    public class FilteredWorksetCollector : IEnumerable<Workset>
+    {
+        private IEnumerable<Workset> _query = Enumerable.Empty<Workset>();
+
+        public FilteredWorksetCollector(Document document) { }
+
+        public FilteredWorksetCollector OfKind(WorksetKind worksetKind)
+        {
+            _query = _query.Where(w => w.Kind == worksetKind);
+            return this;
+        }
+
+        public IEnumerator<Workset> GetEnumerator() => _query.GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public abstract class FilterRule
+    {
+    }
+}
