@@ -11,7 +11,7 @@ namespace TorsaNix.Licensing
     internal static class LicenseClient
     {
         // ===== CONFIG: set these to your site =====
-        static string BaseUrl = "https://www.license-shop.example";
+        static string BaseUrl = Environment.GetEnvironmentVariable("TORSANIX_LICENSE_URL") ?? "https://www.license-shop.example";
         
         // LMFWC endpoints for validate, details, activate and deactivate
         static string ValidateEndpoint = "/wp-json/lmfwc/v2/licenses/validate/{0}";

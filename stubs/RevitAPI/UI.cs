@@ -108,9 +108,18 @@ namespace Autodesk.Revit.UI
             new TaskDialog(title) { MainInstruction = mainInstruction }.Show();
     }
 
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
     public class UIControlledApplication
     {
         private readonly Dictionary<string, List<RibbonPanel>> _tabs = new Dictionary<string, List<RibbonPanel>>();
+
+        /// <summary>Stand-in only: the names of the tabs created so far.</summary>
+        public IEnumerable<string> RibbonTabNames => _tabs.Keys;
 
         public void CreateRibbonTab(string tabName)
         {
@@ -141,6 +150,8 @@ namespace Autodesk.Revit.UI
             Items.Add(button);
             return button;
         }
+
+        public IList<RibbonItem> GetItems() => Items.ToList();
 
         private List<RibbonItem> Items { get; } = new List<RibbonItem>();
     }
@@ -173,7 +184,9 @@ namespace Autodesk.Revit.UI
 
     public class PushButton : RibbonItem
     {
-        internal PushButton(PushButtonData data) : base(data.Name) { }
+        internal PushButton(PushButtonData data) : base(data.Name) { ClassName = data.ClassName; }
+
+        public string ClassName { get; set; }
 
         public ImageSource Image { get; set; }
         public ImageSource LargeImage { get; set; }
