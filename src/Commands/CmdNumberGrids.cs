@@ -247,6 +247,17 @@ namespace TorsaNix.Commands
 
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("Renamed: " + changed);
+            AppendFailures(sb, failed);
+
+            TaskDialog.Show("Number Grid", sb.ToString());
+            return Result.Succeeded;
+        }
+
+        /// <summary>
+        /// Adds the failure count and lists the failures; the other commands' summaries use it too.
+        /// </summary>
+        internal static void AppendFailures(System.Text.StringBuilder sb, List<string> failed)
+        {
             if (failed.Count > 0)
             {
                 sb.AppendLine("Failed: " + failed.Count);
@@ -256,16 +267,13 @@ namespace TorsaNix.Commands
                     sb.AppendLine(" - " + failed[i]);
                 if (failed.Count > show) sb.AppendLine(" ...");
             }
-
-            TaskDialog.Show("Number Grid", sb.ToString());
-            return Result.Succeeded;
         }
 
         /// <summary>
         /// Accepts only the characters 0 to 9; signs, spaces and empty strings fail, so "-1" goes
         /// to the letter path and is rejected there.
         /// </summary>
-        private static bool IsIntString(string s)
+        internal static bool IsIntString(string s)
         {
             if (string.IsNullOrEmpty(s)) return false;
             for (int i = 0; i < s.Length; i++)
@@ -279,7 +287,7 @@ namespace TorsaNix.Commands
         /// Returns true only when the string holds at least one letter and every letter is
         /// lowercase.
         /// </summary>
-        private static bool IsLowerCase(string s)
+        internal static bool IsLowerCase(string s)
         {
             bool any = false;
             for (int i = 0; i < s.Length; i++)
@@ -299,7 +307,7 @@ namespace TorsaNix.Commands
         /// + 1 = 27 and "AB" = 28. Any non-letter throws ArgumentException, which Execute reports
         /// as an invalid seed.
         /// </summary>
-        private static int LettersToInt(string s)
+        internal static int LettersToInt(string s)
         {
             if (string.IsNullOrEmpty(s)) throw new ArgumentException("Seed letters required.");
             int res = 0;
@@ -318,7 +326,7 @@ namespace TorsaNix.Commands
         /// (28-1) % 26 = 1 gives B, then (28-1) / 26 = 1 gives A, and reversing yields "AB". Zero
         /// or negative input returns "A".
         /// </summary>
-        private static string IntToLetters(int val)
+        internal static string IntToLetters(int val)
         {
             if (val <= 0) return "A";
             var chars = new List<char>();

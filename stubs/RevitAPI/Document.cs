@@ -208,5 +208,7 @@ namespace Autodesk.Revit.Creation
             }
             return new Dimension(_document, view, line, references);
         }
+
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => new DetailCurve(_document, geometryCurve);
     }
 }

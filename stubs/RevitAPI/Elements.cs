@@ -220,6 +220,24 @@ namespace Autodesk.Revit.DB
         public Curve Curve { get; }
     }
 
+    public class LocationPoint : Location
+    {
+        internal LocationPoint(XYZ point) { Point = point; }
+        public XYZ Point { get; }
+    }
+
+    /// <summary>A model or detail line, arc or spline; the stand-in makes detail curves (Create.NewDetailCurve).</summary>
+    public abstract class CurveElement : Element
+    {
+        internal CurveElement(Document document, Curve curve) : base(document, "Lines") { GeometryCurve = curve; }
+        public Curve GeometryCurve { get; }
+    }
+
+    public class DetailCurve : CurveElement
+    {
+        internal DetailCurve(Document document, Curve curve) : base(document, curve) { }
+    }
+
     public class Grid : Element
     {
         private Grid(Document document, Curve curve, string name) : base(document, name) { Curve = curve; }
@@ -290,5 +308,32 @@ namespace Autodesk.Revit.DB
         public Curve Curve { get; }
         public ReferenceArray References { get; }
         public override Category Category => Category.GetCategory(Document, BuiltInCategory.OST_Dimensions);
+    }
+}
+
+namespace Autodesk.Revit.DB.Architecture
+{
+    /// <summary>A placed room. Stand-in only: the public constructor places it at the point with its number.</summary>
+    public class Room : Element
+    {
+        private string _number;
+
+        public Room(Document document, XYZ point, string number) : base(document, "Room")
+        {
+            Location = new LocationPoint(point);
+            _number = number;
+        }
+
+        public override Location Location { get; }
+
+        public string Number
+        {
+            get { return _number; }
+            set
+            {
+                string old = _number;
+                Document.Modify(() => _number = value, () => _number = old);
+            }
+        }
     }
 }

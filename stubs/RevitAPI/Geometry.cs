@@ -41,6 +41,16 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Point at a parameter along the curve; normalized: 0 is the start and 1 the end.</summary>
         public abstract XYZ Evaluate(double parameter, bool normalized);
+
+        /// <summary>The nearest point of the curve to the point, with its (not normalized) parameter.</summary>
+        public abstract IntersectionResult Project(XYZ point);
+    }
+
+    public class IntersectionResult
+    {
+        public XYZ XYZPoint { get; internal set; }
+        public double Parameter { get; internal set; }
+        public double Distance { get; internal set; }
     }
 
     public class Line : Curve
@@ -65,6 +75,13 @@ namespace Autodesk.Revit.DB
         {
             double t = normalized ? parameter : parameter / Length;
             return _start + (_end - _start) * t;
+        }
+
+        public override IntersectionResult Project(XYZ point)
+        {
+            double t = Math.Max(0, Math.Min(Length, (point - _start).DotProduct(Direction)));
+            XYZ nearest = Evaluate(t, false);
+            return new IntersectionResult { XYZPoint = nearest, Parameter = t, Distance = nearest.DistanceTo(point) };
         }
     }
 

@@ -265,6 +265,11 @@ namespace Autodesk.Revit.UI.Selection
                 .ToList();
         }
 
+        /// <summary>The first preset element that the filter allows; none allowed counts as Esc.</summary>
+        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
+            PickObjects(objectType, selectionFilter, statusPrompt).FirstOrDefault()
+            ?? throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
+
         public ICollection<ElementId> GetElementIds() => _selected.ToList();
 
         public void SetElementIds(ICollection<ElementId> elementIds) => _selected = elementIds.ToList();
