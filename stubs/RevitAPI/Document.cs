@@ -162,6 +162,12 @@ namespace Autodesk.Revit.DB
             _query = document.Elements.ToList();
         }
 
+        /// <summary>The elements seen in the view: in the stand-in every element but views and types.</summary>
+        public FilteredElementCollector(Document document, ElementId viewId) : this(document)
+        {
+            Where(e => !(e is View) && !(e is ElementType));
+        }
+
         public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
 
         public FilteredElementCollector OfCategory(BuiltInCategory category) => OfCategoryId(new ElementId(category));
@@ -207,6 +213,13 @@ namespace Autodesk.Revit.Creation
                     throw new Autodesk.Revit.Exceptions.ArgumentException("A reference points at no element of the document.");
             }
             return new Dimension(_document, view, line, references);
+        }
+
+        public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
+        {
+            Dimension dimension = NewDimension(view, line, references);
+            dimension.DimensionType = dimensionType;
+            return dimension;
         }
 
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => new DetailCurve(_document, geometryCurve);

@@ -249,6 +249,74 @@ namespace Autodesk.Revit.DB
             new Grid(document, line, (document.OfType<Grid>().Count() + 1).ToString());
 
         public override BoundingBoxXYZ get_BoundingBox(View view) => BoxOf(Curve.GetEndPoint(0), Curve.GetEndPoint(1));
+
+        /// <summary>Stand-in: a bubble is hidden in a view until it is shown there.</summary>
+        private readonly HashSet<(ElementId, DatumEnds)> _bubbles = new HashSet<(ElementId, DatumEnds)>();
+
+        public bool IsBubbleVisibleInView(DatumEnds datumEnd, View view) => _bubbles.Contains((view.Id, datumEnd));
+
+        public void ShowBubbleInView(DatumEnds datumEnd, View view) =>
+            Document.Modify(() => _bubbles.Add((view.Id, datumEnd)), () => _bubbles.Remove((view.Id, datumEnd)));
+
+        public void HideBubbleInView(DatumEnds datumEnd, View view)
+        {
+            bool was = _bubbles.Contains((view.Id, datumEnd));
+            Document.Modify(() => _bubbles.Remove((view.Id, datumEnd)), () => { if (was) _bubbles.Add((view.Id, datumEnd)); });
+        }
+    }
+
+    public enum DatumEnds
+    {
+        End0,
+        End1
+    }
+
+    public enum FamilyInstanceReferenceType
+    {
+        CenterLeftRight,
+        CenterFrontBack,
+        CenterElevation,
+        Left,
+        Right,
+        Front,
+        Back,
+        Bottom,
+        Top
+    }
+
+    /// <summary>
+    /// A placed family instance: an axis-aligned box around its point. Stand-in only: the public
+    /// constructor places one with its width (X) and depth (Y).
+    /// </summary>
+    public class FamilyInstance : Element
+    {
+        private readonly double _width, _depth;
+
+        public FamilyInstance(Document document, XYZ point, double width, double depth, Structure.StructuralType structuralType) : base(document, "Instance")
+        {
+            Location = new LocationPoint(point);
+            _width = width;
+            _depth = depth;
+            StructuralType = structuralType;
+        }
+
+        public override Location Location { get; }
+        public Structure.StructuralType StructuralType { get; }
+
+        public override BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            XYZ p = ((LocationPoint)Location).Point, half = new XYZ(_width / 2, _depth / 2, 0);
+            return BoxOf(p - half, p + half);
+        }
+
+        public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) =>
+            new List<Reference> { new Reference(this, referenceType.ToString().ToUpperInvariant()) };
+    }
+
+    public class DimensionType : ElementType
+    {
+        /// <summary>Stand-in only: adds a linear dimension type of that name.</summary>
+        public DimensionType(Document document, string name) : base(document, "Linear Dimension Style", name) { }
     }
 
     public class Wall : Element
@@ -279,8 +347,16 @@ namespace Autodesk.Revit.DB
 
     public class Reference
     {
+        private readonly string _face;
+
         public Reference(Element element) { ElementId = element.Id; }
+
+        internal Reference(Element element, string face) : this(element) { _face = face; }
+
         public ElementId ElementId { get; }
+
+        /// <summary>The element id, and for a face reference its name, e.g. "12:LEFT".</summary>
+        public string ConvertToStableRepresentation(Document document) => ElementId + (_face == null ? "" : ":" + _face);
     }
 
     public class ReferenceArray : IEnumerable
@@ -307,6 +383,7 @@ namespace Autodesk.Revit.DB
         public View View { get; }
         public Curve Curve { get; }
         public ReferenceArray References { get; }
+        public DimensionType DimensionType { get; internal set; }
         public override Category Category => Category.GetCategory(Document, BuiltInCategory.OST_Dimensions);
     }
 }
@@ -335,5 +412,18 @@ namespace Autodesk.Revit.DB.Architecture
                 Document.Modify(() => _number = value, () => _number = old);
             }
         }
+    }
+}
+
+namespace Autodesk.Revit.DB.Structure
+{
+    public enum StructuralType
+    {
+        NonStructural,
+        Beam,
+        Brace,
+        Column,
+        Footing,
+        UnknownFraming
     }
 }

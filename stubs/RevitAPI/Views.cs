@@ -55,6 +55,7 @@ namespace Autodesk.Revit.DB
         public bool IsTemplate { get; internal set; }
         public XYZ ViewDirection { get; internal set; } = XYZ.BasisZ;
         public XYZ UpDirection { get; internal set; } = XYZ.BasisY;
+        public XYZ RightDirection => UpDirection.CrossProduct(ViewDirection);
         public override Category Category => Category.GetCategory(Document, BuiltInCategory.OST_Views);
 
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
