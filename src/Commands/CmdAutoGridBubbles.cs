@@ -63,11 +63,7 @@ namespace TorsaNix.Commands
             var failed = new List<string>();
             int changed = SetBubbles(view, grids, action, failed);
 
-            var sb = new System.Text.StringBuilder();
-            sb.AppendLine("Grids changed: " + changed);
-            CmdNumberGrids.AppendFailures(sb, failed);
-            TaskDialog.Show(Title, sb.ToString());
-            return Result.Succeeded;
+            return CmdNumberGrids.ShowSummary(Title, "Grids changed: " + changed, failed);
         }
 
         /// <summary>

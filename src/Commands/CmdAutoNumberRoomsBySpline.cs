@@ -102,12 +102,7 @@ namespace TorsaNix.Commands
                 return Result.Cancelled;
             }
 
-            var sb = new System.Text.StringBuilder();
-            sb.AppendLine("Renumbered: " + changed);
-            CmdNumberGrids.AppendFailures(sb, failed);
-
-            TaskDialog.Show(Title, sb.ToString());
-            return Result.Succeeded;
+            return CmdNumberGrids.ShowSummary(Title, "Renumbered: " + changed, failed);
         }
 
         /// <summary>

@@ -245,19 +245,17 @@ namespace TorsaNix.Commands
                 t.Commit();
             }
 
-            var sb = new System.Text.StringBuilder();
-            sb.AppendLine("Renamed: " + changed);
-            AppendFailures(sb, failed);
-
-            TaskDialog.Show("Number Grid", sb.ToString());
-            return Result.Succeeded;
+            return ShowSummary("Number Grid", "Renamed: " + changed, failed);
         }
 
         /// <summary>
-        /// Adds the failure count and lists the failures; the other commands' summaries use it too.
+        /// Shows the counts and the failures in one TaskDialog and returns Succeeded; the other
+        /// commands end with it too.
         /// </summary>
-        internal static void AppendFailures(System.Text.StringBuilder sb, List<string> failed)
+        internal static Result ShowSummary(string title, string counts, List<string> failed)
         {
+            var sb = new System.Text.StringBuilder();
+            sb.AppendLine(counts);
             if (failed.Count > 0)
             {
                 sb.AppendLine("Failed: " + failed.Count);
@@ -267,6 +265,9 @@ namespace TorsaNix.Commands
                     sb.AppendLine(" - " + failed[i]);
                 if (failed.Count > show) sb.AppendLine(" ...");
             }
+
+            TaskDialog.Show(title, sb.ToString());
+            return Result.Succeeded;
         }
 
         /// <summary>

@@ -71,11 +71,7 @@ namespace TorsaNix.Commands
             var failed = new List<string>();
             int created = CreateDimensions(doc.ActiveView, columns, grids, options, failed);
 
-            var sb = new System.Text.StringBuilder();
-            sb.AppendLine("Dimensions created: " + created);
-            CmdNumberGrids.AppendFailures(sb, failed);
-            TaskDialog.Show(Title, sb.ToString());
-            return Result.Succeeded;
+            return CmdNumberGrids.ShowSummary(Title, "Dimensions created: " + created, failed);
         }
 
         /// <summary>

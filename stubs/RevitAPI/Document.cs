@@ -162,10 +162,14 @@ namespace Autodesk.Revit.DB
             _query = document.Elements.ToList();
         }
 
-        /// <summary>The elements seen in the view: in the stand-in every element but views and types.</summary>
+        /// <summary>
+        /// The elements seen in the view: those it owns, and in a view other than a sheet every
+        /// model element too (no views or types).
+        /// </summary>
         public FilteredElementCollector(Document document, ElementId viewId) : this(document)
         {
-            Where(e => !(e is View) && !(e is ElementType));
+            bool sheet = document.GetElement(viewId) is ViewSheet;
+            Where(e => e.OwnerViewId == viewId || (!sheet && e.OwnerViewId == ElementId.InvalidElementId && !(e is View) && !(e is ElementType)));
         }
 
         public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);

@@ -162,6 +162,8 @@ namespace Autodesk.Revit.DB
         public WorksetId WorksetId { get; } = new WorksetId(0);
         public virtual Category Category => null;
         public virtual Location Location => null;
+        public virtual ElementId OwnerViewId => ElementId.InvalidElementId;
+        public virtual ElementId GetTypeId() => ElementId.InvalidElementId;
 
         public virtual string Name
         {
@@ -300,8 +302,21 @@ namespace Autodesk.Revit.DB
             StructuralType = structuralType;
         }
 
+        internal FamilyInstance(Document document, FamilySymbol symbol, XYZ point, double width, double depth, View ownerView)
+            : this(document, point, width, depth, Structure.StructuralType.NonStructural)
+        {
+            Symbol = symbol;
+            _ownerViewId = ownerView?.Id ?? ElementId.InvalidElementId;
+        }
+
+        private readonly ElementId _ownerViewId = ElementId.InvalidElementId;
+
         public override Location Location { get; }
         public Structure.StructuralType StructuralType { get; }
+        public FamilySymbol Symbol { get; }
+        public override Category Category => Symbol?.Category;
+        public override ElementId OwnerViewId => _ownerViewId;
+        public override ElementId GetTypeId() => Symbol?.Id ?? ElementId.InvalidElementId;
 
         public override BoundingBoxXYZ get_BoundingBox(View view)
         {
@@ -311,6 +326,19 @@ namespace Autodesk.Revit.DB
 
         public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) =>
             new List<Reference> { new Reference(this, referenceType.ToString().ToUpperInvariant()) };
+    }
+
+    /// <summary>A family type. Stand-in only: the public constructor loads it, in the given category.</summary>
+    public class FamilySymbol : ElementType
+    {
+        private readonly BuiltInCategory _category;
+
+        public FamilySymbol(Document document, string familyName, string name, BuiltInCategory category) : base(document, familyName, name)
+        {
+            _category = category;
+        }
+
+        public override Category Category => Category.GetCategory(Document, _category);
     }
 
     public class DimensionType : ElementType

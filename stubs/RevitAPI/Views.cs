@@ -33,6 +33,13 @@ namespace Autodesk.Revit.DB
         ThreeDimensional
     }
 
+    public enum ViewDuplicateOption
+    {
+        Duplicate,
+        AsDependent,
+        WithDetailing
+    }
+
     public enum DisplayStyle
     {
         Undefined,
@@ -45,8 +52,11 @@ namespace Autodesk.Revit.DB
     {
         private readonly Dictionary<ElementId, OverrideGraphicSettings> _overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
 
-        /// <summary>A plan looks down the Z axis with Y up; other views set their own directions.</summary>
-        internal View(Document document, string name, ViewType viewType) : base(document, name)
+        /// <summary>
+        /// A plan looks down the Z axis with Y up; other views set their own directions. Stand-in
+        /// only: public, so that a caller can add views of any type (a legend, say).
+        /// </summary>
+        public View(Document document, string name, ViewType viewType) : base(document, name)
         {
             ViewType = viewType;
         }
@@ -57,6 +67,18 @@ namespace Autodesk.Revit.DB
         public XYZ UpDirection { get; internal set; } = XYZ.BasisY;
         public XYZ RightDirection => UpDirection.CrossProduct(ViewDirection);
         public override Category Category => Category.GetCategory(Document, BuiltInCategory.OST_Views);
+
+        public bool CanViewBeDuplicated(ViewDuplicateOption duplicateOption) =>
+            !IsTemplate && ViewType != ViewType.DrawingSheet && ViewType != ViewType.Schedule
+            && !(duplicateOption == ViewDuplicateOption.AsDependent && ViewType == ViewType.Legend);
+
+        /// <summary>A copy of the same type named "&lt;name&gt; Copy 1"; detailing is not modelled here.</summary>
+        public ElementId Duplicate(ViewDuplicateOption duplicateOption)
+        {
+            if (!CanViewBeDuplicated(duplicateOption))
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view cannot be duplicated with this option.");
+            return new View(Document, Name + " Copy 1", ViewType) { ViewDirection = ViewDirection, UpDirection = UpDirection }.Id;
+        }
 
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
         {
@@ -96,34 +118,6 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The view family type is not a 3D view type.");
             return new View3D(document, "{3D}");
         }
-    }
-
-    public class ViewSheet : View
-    {
-        private readonly HashSet<ElementId> _placedViews = new HashSet<ElementId>();
-
-        private ViewSheet(Document document) : base(document, "Unnamed", ViewType.DrawingSheet) { }
-
-        public string SheetNumber { get; set; }
-
-        public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(_placedViews);
-
-        public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
-        {
-            var sheet = new ViewSheet(document);
-            sheet.SheetNumber = "A" + document.OfType<ViewSheet>().Count();
-            return sheet;
-        }
-    }
-
-    public class ScheduleSheetInstance : Element
-    {
-        internal ScheduleSheetInstance(Document document, ElementId scheduleId) : base(document, string.Empty)
-        {
-            ScheduleId = scheduleId;
-        }
-
-        public ElementId ScheduleId { get; }
     }
 
     public class ViewFamilyType : ElementType
