@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
             using (var t = new Transaction(this, "New project"))
             {
                 t.Start();
-                ActiveView = new View(this, "Level 1", ViewType.FloorPlan);
+                ActiveView = new View(this, "Level 1", ViewType.FloorPlan) { GenLevel = new Level(this, "Level 1") };
                 t.Commit();
             }
         }
@@ -224,6 +224,14 @@ namespace Autodesk.Revit.Creation
             Dimension dimension = NewDimension(view, line, references);
             dimension.DimensionType = dimensionType;
             return dimension;
+        }
+
+        /// <summary>An instance of the type at the point; the type must be active, as in Revit.</summary>
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, Autodesk.Revit.DB.Structure.StructuralType structuralType)
+        {
+            if (!symbol.IsActive)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not active.");
+            return new FamilyInstance(_document, symbol, location, 0, 0, null);
         }
 
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => new DetailCurve(_document, geometryCurve);

@@ -47,7 +47,8 @@ namespace Autodesk.Revit.DB
         OST_Grids = -2000220,
         OST_Dimensions = -2000260,
         OST_Views = -2000279,
-        OST_TitleBlocks = -2000280
+        OST_TitleBlocks = -2000280,
+        OST_Furniture = -2000080
     }
 
     public enum BuiltInParameter
@@ -72,7 +73,8 @@ namespace Autodesk.Revit.DB
             { BuiltInCategory.OST_Grids, "Grids" },
             { BuiltInCategory.OST_Dimensions, "Dimensions" },
             { BuiltInCategory.OST_Views, "Views" },
-            { BuiltInCategory.OST_TitleBlocks, "Title Blocks" }
+            { BuiltInCategory.OST_TitleBlocks, "Title Blocks" },
+            { BuiltInCategory.OST_Furniture, "Furniture" }
         };
 
         private Category(BuiltInCategory bic) { BuiltInCategory = bic; }
@@ -80,7 +82,8 @@ namespace Autodesk.Revit.DB
         public BuiltInCategory BuiltInCategory { get; }
         public ElementId Id => new ElementId(BuiltInCategory);
         public string Name => Names[BuiltInCategory];
-        public CategoryType CategoryType => BuiltInCategory == BuiltInCategory.OST_Walls ? CategoryType.Model : CategoryType.Annotation;
+        public CategoryType CategoryType =>
+            BuiltInCategory == BuiltInCategory.OST_Walls || BuiltInCategory == BuiltInCategory.OST_Furniture ? CategoryType.Model : CategoryType.Annotation;
         public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
 
         internal static IEnumerable<Category> All => Names.Keys.Select(k => new Category(k));
@@ -339,6 +342,15 @@ namespace Autodesk.Revit.DB
         }
 
         public override Category Category => Category.GetCategory(Document, _category);
+
+        public bool IsActive { get; private set; }
+
+        public void Activate() => Document.Modify(() => IsActive = true, () => IsActive = false);
+    }
+
+    public class Level : Element
+    {
+        internal Level(Document document, string name) : base(document, name) { }
     }
 
     public class DimensionType : ElementType

@@ -236,6 +236,20 @@ namespace Autodesk.Revit.UI.Selection
         Subelement
     }
 
+    public enum PickBoxStyle
+    {
+        Crossing,
+        Enclosing,
+        Directional
+    }
+
+    public class PickedBox
+    {
+        internal PickedBox(XYZ min, XYZ max) { Min = min; Max = max; }
+        public XYZ Min { get; }
+        public XYZ Max { get; }
+    }
+
     public interface ISelectionFilter
     {
         bool AllowElement(Element elem);
@@ -250,6 +264,18 @@ namespace Autodesk.Revit.UI.Selection
     {
         private readonly Queue<IList<Element>> _presetPicks = new Queue<IList<Element>>();
         private ICollection<ElementId> _selected = new List<ElementId>();
+
+        private readonly Queue<PickedBox> _presetBoxes = new Queue<PickedBox>();
+
+        /// <summary>Stand-in only: the rectangle the user will draw in the next PickBox.</summary>
+        public void PresetBox(XYZ min, XYZ max) => _presetBoxes.Enqueue(new PickedBox(min, max));
+
+        public PickedBox PickBox(PickBoxStyle style, string statusPrompt)
+        {
+            if (_presetBoxes.Count == 0)
+                throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
+            return _presetBoxes.Dequeue();
+        }
 
         /// <summary>Stand-in only: the elements the user will click in the next pick.</summary>
         public void PresetPick(params Element[] elements) => _presetPicks.Enqueue(elements);
@@ -269,6 +295,8 @@ namespace Autodesk.Revit.UI.Selection
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
             PickObjects(objectType, selectionFilter, statusPrompt).FirstOrDefault()
             ?? throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
+
+        public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => PickObjects(objectType, null, statusPrompt);
 
         public ICollection<ElementId> GetElementIds() => _selected.ToList();
 

@@ -62,6 +62,7 @@ namespace Autodesk.Revit.DB
         }
 
         public ViewType ViewType { get; }
+        public Level GenLevel { get; internal set; }
         public bool IsTemplate { get; internal set; }
         public XYZ ViewDirection { get; internal set; } = XYZ.BasisZ;
         public XYZ UpDirection { get; internal set; } = XYZ.BasisY;
