@@ -1,6 +1,6 @@
 /*
  * The add-in's start, named in TorsaNix.addin: Revit creates it and calls OnStartup once. The ribbon
- * is built only after the licence gate passes; a failed or cancelled activation leaves Revit
+ * is built only after the license gate passes; a failed or cancelled activation leaves Revit
  * without the TorsaNix tab.
  */
 using Autodesk.Revit.UI;

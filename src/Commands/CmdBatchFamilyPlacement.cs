@@ -1,9 +1,9 @@
 /*
  * Places a family type in a grid pattern inside a rectangle the user draws in the active view.
- * Points lie in rows and columns x apart, the outer ones x/2 inside the rectangle's edges; a point
- * nearer than x/2 to a wall's location line is skipped. The type is activated if needed and one
- * instance is placed at each point on the view's level, in one transaction; a failure on one point
- * is collected and summarised.
+ * Points lie in rows and columns x apart, centred in the rectangle, so the outer ones lie at least
+ * x/2 inside its edges, equally far on opposite sides; a point nearer than x/2 to a wall's face is
+ * skipped. The type is activated if needed and one instance is placed at each point on the view's
+ * level, in one transaction; a failure on one point is collected and summarised.
  */
 using System;
 using System.Collections.Generic;
@@ -66,8 +66,8 @@ namespace TorsaNix
             double x = spacingMm / 304.8;
             double minX = Math.Min(corner1.X, corner2.X), maxX = Math.Max(corner1.X, corner2.X);
             double minY = Math.Min(corner1.Y, corner2.Y), maxY = Math.Max(corner1.Y, corner2.Y);
-            var walls = new FilteredElementCollector(doc, view.Id).OfClass(typeof(Wall))
-                .Select(w => (w.Location as LocationCurve)?.Curve).Where(c => c != null).ToList();
+            var walls = new FilteredElementCollector(doc, view.Id).OfClass(typeof(Wall)).Cast<Wall>()
+                .Select(w => (Curve: (w.Location as LocationCurve)?.Curve, HalfWidth: w.Width / 2)).Where(w => w.Curve != null).ToList();
 
             int placed = 0;
             skipped = 0;
@@ -75,16 +75,18 @@ namespace TorsaNix
             {
                 t.Start();
                 if (!symbol.IsActive) symbol.Activate();
-                // n points x apart, the outer ones x/2 inside the edges, fit where n <= width / x;
-                // the tolerance keeps the last one when the width is an exact multiple of x.
+                // n points x apart, the outer ones at least x/2 inside the edges, fit where n <= width / x;
+                // the tolerance keeps the last one when the width is an exact multiple of x. The
+                // pattern is centred, so what is left over is shared equally by opposite sides.
                 int columns = (int)Math.Floor((maxX - minX) / x + 1e-9), rows = (int)Math.Floor((maxY - minY) / x + 1e-9);
+                double startX = (minX + maxX - (columns - 1) * x) / 2, startY = (minY + maxY - (rows - 1) * x) / 2;
                 for (int row = 0; row < rows; row++)
                 {
                     for (int column = 0; column < columns; column++)
                     {
-                        double px = minX + x / 2 + column * x, py = minY + x / 2 + row * x;
+                        double px = startX + column * x, py = startY + row * x;
                         var p = new XYZ(px, py, corner1.Z);
-                        if (walls.Any(c => c.Project(new XYZ(px, py, c.GetEndPoint(0).Z)).Distance < x / 2))
+                        if (walls.Any(w => w.Curve.Project(new XYZ(px, py, w.Curve.GetEndPoint(0).Z)).Distance < x / 2 + w.HalfWidth))
                         {
                             skipped++;
                             continue;

@@ -60,7 +60,8 @@ namespace TorsaNix
                             failed.Add($"{sheet.SheetNumber} / {vpId}: {ex.Message}");
                         }
                     }
-                    foreach (ScheduleSheetInstance si in new FilteredElementCollector(doc, sheet.Id).OfClass(typeof(ScheduleSheetInstance)))
+                    // Taken into a list first: Revit's collector stops when the loop changes the element table.
+                    foreach (var si in new FilteredElementCollector(doc, sheet.Id).OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>().ToList())
                     {
                         if (si.IsTitleblockRevisionSchedule) continue;
                         try

@@ -1,5 +1,5 @@
 /*
- * Shows the stored licence in LicenseInfoWindow. Without a valid stored licence it asks for
+ * Shows the stored license in LicenseInfoWindow. Without a valid stored license it asks for
  * activation first; a failed or cancelled activation ends the command with its error as the message.
  */
 using Autodesk.Revit.Attributes;

@@ -34,7 +34,8 @@ namespace TorsaNix.Commands
             var uidoc = data.Application.ActiveUIDocument;
             var doc = uidoc.Document;
 
-            var typeNames = new FilteredElementCollector(doc).OfClass(typeof(DimensionType)).Select(t => t.Name).Distinct().OrderBy(n => n).ToList();
+            var typeNames = new FilteredElementCollector(doc).OfClass(typeof(DimensionType)).Cast<DimensionType>()
+                .Where(t => t.StyleType == DimensionStyleType.Linear).Select(t => t.Name).Distinct().OrderBy(n => n).ToList();
             var options = new DimGridsToColumnOptions();
             var columns = new List<FamilyInstance>();
             var grids = new List<Grid>();
@@ -84,12 +85,12 @@ namespace TorsaNix.Commands
             Document doc = view.Document;
             XYZ right = view.RightDirection, up = view.UpDirection;
             DimensionType type = new FilteredElementCollector(doc).OfClass(typeof(DimensionType)).Cast<DimensionType>()
-                .FirstOrDefault(t => t.Name == o.DimTypeName);
+                .FirstOrDefault(t => t.StyleType == DimensionStyleType.Linear && t.Name == o.DimTypeName);
 
-            var straight = new List<Line>();
+            var straight = new List<(Grid Grid, Line Line)>();
             foreach (var g in grids)
             {
-                if (g.Curve is Line line) straight.Add(line);
+                if (g.Curve is Line line) straight.Add((g, line));
                 else failed.Add($"{g.Id}: the grid is not straight.");
             }
 
@@ -105,14 +106,16 @@ namespace TorsaNix.Commands
                     double bottom = Math.Min(box.Min.DotProduct(up), box.Max.DotProduct(up));
                     double top = Math.Max(box.Min.DotProduct(up), box.Max.DotProduct(up));
                     XYZ depth = view.ViewDirection * ((box.Min + box.Max) / 2).DotProduct(view.ViewDirection);
-                    Func<FamilyInstanceReferenceType, Reference> face = kind => col.GetReferences(kind).First();
 
-                    void Dim(Element grid, double u0, double v0, double u1, double v1, params Reference[] refs)
+                    // The grid's reference, then the column's faces of those kinds; a face the family lacks fails only this dimension.
+                    void Dim(Element grid, double u0, double v0, double u1, double v1, params FamilyInstanceReferenceType[] faces)
                     {
                         try
                         {
                             var array = new ReferenceArray();
-                            foreach (var r in refs) array.Append(r);
+                            if (grid != null) array.Append(new Reference(grid));
+                            foreach (var kind in faces)
+                                array.Append(col.GetReferences(kind).FirstOrDefault() ?? throw new InvalidOperationException($"the column has no {kind} reference."));
                             var line = Line.CreateBound(right * u0 + up * v0 + depth, right * u1 + up * v1 + depth);
                             if (type != null) doc.Create.NewDimension(view, line, array, type);
                             else doc.Create.NewDimension(view, line, array);
@@ -125,37 +128,36 @@ namespace TorsaNix.Commands
                     }
 
                     bool anyUp = false, anyAcross = false;
-                    for (int i = 0; i < straight.Count; i++)
+                    foreach (var (grid, line) in straight)
                     {
-                        Line line = straight[i];
                         XYZ p = line.GetEndPoint(0);
                         if (Math.Abs(line.Direction.DotProduct(up)) >= Math.Abs(line.Direction.DotProduct(right)))
                         {
                             anyUp = true;
                             double gu = p.DotProduct(right);
                             double v = o.HorizontalAbove ? top + o.EdgesOffsetMm * MmToFeet : bottom - o.EdgesOffsetMm * MmToFeet;
-                            if (o.GridToLeft) Dim(grids[i], Math.Min(gu, left), v, Math.Max(gu, rightU), v, new Reference(grids[i]), face(FamilyInstanceReferenceType.Left));
-                            if (o.GridToRight) Dim(grids[i], Math.Min(gu, left), v, Math.Max(gu, rightU), v, new Reference(grids[i]), face(FamilyInstanceReferenceType.Right));
+                            if (o.GridToLeft) Dim(grid, Math.Min(gu, left), v, Math.Max(gu, rightU), v, FamilyInstanceReferenceType.Left);
+                            if (o.GridToRight) Dim(grid, Math.Min(gu, left), v, Math.Max(gu, rightU), v, FamilyInstanceReferenceType.Right);
                         }
                         else
                         {
                             anyAcross = true;
                             double gv = p.DotProduct(up);
                             double u = o.VerticalOnRight ? rightU + o.VerEdgesOffsetMm * MmToFeet : left - o.VerEdgesOffsetMm * MmToFeet;
-                            if (o.VerGridToTop) Dim(grids[i], u, Math.Min(gv, bottom), u, Math.Max(gv, top), new Reference(grids[i]), face(FamilyInstanceReferenceType.Back));
-                            if (o.VerGridToBottom) Dim(grids[i], u, Math.Min(gv, bottom), u, Math.Max(gv, top), new Reference(grids[i]), face(FamilyInstanceReferenceType.Front));
+                            if (o.VerGridToTop) Dim(grid, u, Math.Min(gv, bottom), u, Math.Max(gv, top), FamilyInstanceReferenceType.Back);
+                            if (o.VerGridToBottom) Dim(grid, u, Math.Min(gv, bottom), u, Math.Max(gv, top), FamilyInstanceReferenceType.Front);
                         }
                     }
 
                     if (anyUp && o.ColumnWidth)
                     {
                         double v = o.HorizontalAbove ? top + o.WidthOffsetMm * MmToFeet : bottom - o.WidthOffsetMm * MmToFeet;
-                        Dim(null, left, v, rightU, v, face(FamilyInstanceReferenceType.Left), face(FamilyInstanceReferenceType.Right));
+                        Dim(null, left, v, rightU, v, FamilyInstanceReferenceType.Left, FamilyInstanceReferenceType.Right);
                     }
                     if (anyAcross && o.VerColumnHeight)
                     {
                         double u = o.VerticalOnRight ? rightU + o.VerHeightOffsetMm * MmToFeet : left - o.VerHeightOffsetMm * MmToFeet;
-                        Dim(null, u, bottom, u, top, face(FamilyInstanceReferenceType.Front), face(FamilyInstanceReferenceType.Back));
+                        Dim(null, u, bottom, u, top, FamilyInstanceReferenceType.Front, FamilyInstanceReferenceType.Back);
                     }
                 }
                 t.Commit();

@@ -1,7 +1,7 @@
-// Stand-in for the licence server that Licensing/LicenseClient calls: it listens on this machine and
+// Stand-in for the license server that Licensing/LicenseClient calls: it listens on this machine and
 // refuses every request. The validate, details, activate and deactivate paths answer HTTP 200 with
 // "success": false, so the client's own refusal paths run; any other path is 404. It never grants a
-// licence. Run it alone with: mono LicenseServer.exe [http://127.0.0.1:port/]
+// license. Run it alone with: mono LicenseServer.exe [http://127.0.0.1:port/]
 using System;
 using System.Net;
 using System.Text;
@@ -37,7 +37,7 @@ namespace TorsaNix.Stubs
                 response.StatusCode = known ? 200 : 404;
                 response.ContentType = "application/json";
                 byte[] body = Encoding.UTF8.GetBytes(known
-                    ? "{\"success\": false, \"message\": \"Refused by the licence server stand-in.\"}"
+                    ? "{\"success\": false, \"message\": \"Refused by the license server stand-in.\"}"
                     : "{\"success\": false, \"message\": \"Unknown path.\"}");
                 response.OutputStream.Write(body, 0, body.Length);
                 response.Close();
@@ -52,7 +52,7 @@ namespace TorsaNix.Stubs
                 : Environment.GetEnvironmentVariable("TORSANIX_LICENSE_URL") ?? "http://127.0.0.1:8731/";
             using (new LicenseServerStandIn(url))
             {
-                Console.WriteLine("Licence server stand-in refusing every request at " + url + " (Enter stops it).");
+                Console.WriteLine("License server stand-in refusing every request at " + url + " (Enter stops it).");
                 Console.ReadLine();
             }
         }

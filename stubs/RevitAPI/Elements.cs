@@ -353,10 +353,21 @@ namespace Autodesk.Revit.DB
         internal Level(Document document, string name) : base(document, name) { }
     }
 
+    public enum DimensionStyleType
+    {
+        Linear,
+        Angular
+    }
+
     public class DimensionType : ElementType
     {
-        /// <summary>Stand-in only: adds a linear dimension type of that name.</summary>
-        public DimensionType(Document document, string name) : base(document, "Linear Dimension Style", name) { }
+        /// <summary>Stand-in only: adds a dimension type of that name and style.</summary>
+        public DimensionType(Document document, string name, DimensionStyleType styleType) : base(document, styleType + " Dimension Style", name)
+        {
+            StyleType = styleType;
+        }
+
+        public DimensionStyleType StyleType { get; }
     }
 
     public class Wall : Element
@@ -367,6 +378,9 @@ namespace Autodesk.Revit.DB
 
         public override Location Location => _location;
         public override Category Category => Category.GetCategory(Document, BuiltInCategory.OST_Walls);
+
+        /// <summary>The wall's thickness. Stand-in only: the setter, for setup.</summary>
+        public double Width { get; set; }
 
         public static Wall Create(Document document, Curve curve, ElementId levelId, bool structural) => new Wall(document, curve);
 

@@ -36,7 +36,9 @@ namespace TorsaNix.Tests
         /// <summary>Each dimension as "references @ start -> end" of its line.</summary>
         private string[] Dimension(bool aboveAndRight, string typeName)
         {
-            Add(_doc, () => new DimensionType(_doc, "Arrow"));
+            // An angular type of the same name comes first: Revit refuses it for a linear dimension.
+            Add(_doc, () => new DimensionType(_doc, "Arrow", DimensionStyleType.Angular));
+            var linear = Add(_doc, () => new DimensionType(_doc, "Arrow", DimensionStyleType.Linear));
             var up = AddGrid(_doc, 0, -10, 0, 10);
             var across = AddGrid(_doc, -10, -5, 10, -5);
             var column = Add(_doc, () => new FamilyInstance(_doc, new XYZ(5, 0, 0), 2, 2, StructuralType.Column));
@@ -51,7 +53,7 @@ namespace TorsaNix.Tests
             Assert.Equal(6, DimGridsToColumnCommand.CreateDimensions(_doc.ActiveView, new[] { column }, new[] { up, across }, options, failed));
             Assert.Empty(failed);
             var dims = new FilteredElementCollector(_doc).OfClass(typeof(Dimension)).Cast<Dimension>().ToList();
-            Assert.All(dims, d => Assert.Equal(typeName, d.DimensionType?.Name));
+            Assert.All(dims, d => Assert.Same(typeName == null ? null : linear, d.DimensionType));
             string P(XYZ p) => $"({p.X:0.##},{p.Y:0.##})";
             return dims.Select(d => string.Join(" ", d.References.Cast<Reference>().Select(r => r.ConvertToStableRepresentation(_doc)))
                 .Replace(up.Id + "", "up").Replace(across.Id + "", "across").Replace(column.Id + ":", "")

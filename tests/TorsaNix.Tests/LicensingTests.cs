@@ -11,9 +11,13 @@ namespace TorsaNix.Tests
         private static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
         private static readonly string LicenseFile = Path.Combine(Home, "TorsaNix.License.json");
         private static readonly string CacheFile = Path.Combine(Home, "TorsaNix.LicCache.txt");
+        private const string TestHome = "/tmp/torsanix-tests-home"; // the HOME that test.runsettings gives the test host
 
         public LicensingTests()
         {
+            // The tests delete both files, so a real license must never lie there (on Windows the Personal folder is Documents).
+            Assert.True(Home == TestHome, "The license tests run only where the Personal folder is the test host's own HOME, "
+                + TestHome + " (test.runsettings), and it is " + Home + ": nothing was deleted.");
             Directory.CreateDirectory(Home);
             Dispose();
         }
@@ -28,7 +32,7 @@ namespace TorsaNix.Tests
             LicenseClient.ValidateOnline("TEST-KEY", "HW", out _, out _, out _, out _, out message);
 
         [Fact]
-        public void The_licence_server_refuses_validation_and_deactivation()
+        public void The_license_server_refuses_validation_and_deactivation()
         {
             using (new LicenseServerStandIn(Environment.GetEnvironmentVariable("TORSANIX_LICENSE_URL")))
             {

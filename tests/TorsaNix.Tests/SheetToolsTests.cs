@@ -96,31 +96,32 @@ namespace TorsaNix.Tests
             var s2 = Sheet("A102");
             var reference = Place(s1, View("Plan 1"), 1, 1);
             Place(s2, View("Plan 2"), 2, 0.5);
+            Place(s2, View("Plan 3"), 3, 2);
             var schedule = Add(_doc, () => ViewSchedule.CreateSchedule(_doc, new ElementId(BuiltInCategory.OST_Walls)));
             var instance = Add(_doc, () => ScheduleSheetInstance.Create(_doc, s2.Id, schedule.Id, new XYZ(0.2, 1.8, 0)));
 
-            Assert.Equal(2, CmdCenterViewsOnSheets.CenterViews(_doc, reference, new[] { s2 }, _failed));
+            Assert.Equal(3, CmdCenterViewsOnSheets.CenterViews(_doc, reference, new[] { s2 }, _failed));
 
-            Assert.Equal(new[] { "Plan 2 @ 1,1" }, PlacedOn(s2));
+            Assert.Equal(new[] { "Plan 2 @ 1,1", "Plan 3 @ 1,1" }, PlacedOn(s2));
             BoundingBoxXYZ box = instance.get_BoundingBox(s2);
             Assert.True(((box.Min + box.Max) / 2).IsAlmostEqualTo(new XYZ(1, 1, 0)));
             Assert.Empty(_failed);
         }
 
         [Fact]
-        public void Adds_a_revision_to_sheets_leaving_one_that_has_it()
+        public void Adds_a_revision_beside_a_sheet_s_others_leaving_one_that_has_it()
         {
             var s1 = Sheet("A101");
             var s2 = Sheet("A102");
             var rev1 = Add(_doc, () => Revision.Create(_doc));
             var rev2 = Add(_doc, () => Revision.Create(_doc));
-            Add(_doc, () => { s1.SetAdditionalRevisionIds(new[] { rev1.Id, rev2.Id }); return s1; });
+            Add(_doc, () => { s1.SetAdditionalRevisionIds(new[] { rev1.Id, rev2.Id }); s2.SetAdditionalRevisionIds(new[] { rev1.Id }); return s1; });
 
             Assert.Equal(1, CmdAddRevisionToSheets.AddRevision(_doc, rev2, new[] { s1, s2 }, _failed, out int alreadyHad));
 
             Assert.Equal(1, alreadyHad);
             Assert.Equal(new[] { rev1.Id, rev2.Id }, s1.GetAllRevisionIds());
-            Assert.Equal(new[] { rev2.Id }, s2.GetAllRevisionIds());
+            Assert.Equal(new[] { rev1.Id, rev2.Id }, s2.GetAllRevisionIds());
         }
     }
 }
