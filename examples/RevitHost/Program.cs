@@ -1,15 +1,14 @@
 /*
  * The example host: plays Revit's part for the add-in, on the Revit API stand-in, and no more.
  * Given a manifest (.addin) it loads the assembly the manifest names, creates the application class
- * and calls OnStartup, then prints the result and the ribbon that was built, or the exception that
- * escaped. Given also a command class name, it creates that command as a ribbon click does and runs
- * it on a document holding three grids and a wall, all preset as the user's picks.
+ * and calls OnStartup, then prints its result or the exception that escaped. Given also a command
+ * class name, it creates that command as a ribbon click does and runs it on a document holding three
+ * grids and a wall, all preset as the user's picks.
  *
  *   mono RevitHost.exe <path to TorsaNix.addin> [command class, e.g. TorsaNix.Commands.CmdAbout]
  */
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
@@ -37,7 +36,6 @@ namespace RevitHost
             {
                 var application = (IExternalApplication)assembly.CreateInstance(addIn.Element("FullClassName").Value);
                 Console.WriteLine("OnStartup of " + name + ": " + application.OnStartup(ribbon));
-                PrintRibbon(ribbon);
             }
             catch (Exception ex)
             {
@@ -47,20 +45,6 @@ namespace RevitHost
             if (args.Length > 1)
                 RunCommand(assembly, args[1]);
             return 0;
-        }
-
-        private static void PrintRibbon(UIControlledApplication ribbon)
-        {
-            foreach (string tab in ribbon.RibbonTabNames)
-            {
-                Console.WriteLine("Tab " + tab);
-                foreach (RibbonPanel panel in ribbon.GetRibbonPanels(tab))
-                {
-                    Console.WriteLine("  Panel " + panel.Name);
-                    foreach (RibbonItem item in panel.GetItems())
-                        Console.WriteLine("    " + item.Name + " -> " + (item as PushButton)?.ClassName);
-                }
-            }
         }
 
         private static void RunCommand(Assembly assembly, string commandClass)

@@ -1,19 +1,18 @@
 // Stand-in for the license server that Licensing/LicenseClient calls: it listens on this machine and
-// refuses every request. The validate, details, activate and deactivate paths answer HTTP 200 with
-// "success": false, so the client's own refusal paths run; any other path is 404. It never grants a
-// license. Run it alone with: mono LicenseServer.exe [http://127.0.0.1:port/]
+// refuses every request. Every path under /wp-json/lmfwc/v2/licenses/ (validate, details, activate and
+// deactivate, whatever the key holds) answers HTTP 200 with "success": false, so the client's own
+// refusal paths run; any other path is 404. It never grants a license.
+// Run it alone with: mono LicenseServer.exe [http://127.0.0.1:port/]
 using System;
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace TorsaNix.Stubs
 {
     public sealed class LicenseServerStandIn : IDisposable
     {
-        private static readonly Regex LicensePath =
-            new Regex(@"^/wp-json/lmfwc/v2/licenses/((validate|activate|deactivate)/)?[^/]+$");
+        private const string LicensesPath = "/wp-json/lmfwc/v2/licenses/";
 
         private readonly HttpListener _listener = new HttpListener();
 
@@ -33,7 +32,7 @@ namespace TorsaNix.Stubs
                 catch (Exception) { return; }
 
                 var response = context.Response;
-                bool known = LicensePath.IsMatch(context.Request.Url.AbsolutePath);
+                bool known = context.Request.Url.AbsolutePath.StartsWith(LicensesPath, StringComparison.Ordinal);
                 response.StatusCode = known ? 200 : 404;
                 response.ContentType = "application/json";
                 byte[] body = Encoding.UTF8.GetBytes(known

@@ -216,7 +216,7 @@ namespace Autodesk.Revit.Creation
                 if (_document.GetElement(r) == null)
                     throw new Autodesk.Revit.Exceptions.ArgumentException("A reference points at no element of the document.");
             }
-            return new Dimension(_document, view, line, references);
+            return new Dimension(_document, line, references);
         }
 
         public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
@@ -233,7 +233,5 @@ namespace Autodesk.Revit.Creation
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not active.");
             return new FamilyInstance(_document, symbol, location, 0, 0, null);
         }
-
-        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) => new DetailCurve(_document, geometryCurve);
     }
 }

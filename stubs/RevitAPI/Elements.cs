@@ -35,7 +35,6 @@ namespace Autodesk.Revit.DB
         public bool Equals(WorksetId other) => !ReferenceEquals(other, null) && other.IntegerValue == IntegerValue;
         public override bool Equals(object obj) => Equals(obj as WorksetId);
         public override int GetHashCode() => IntegerValue;
-        public override string ToString() => IntegerValue.ToString();
 
         public static bool operator ==(WorksetId a, WorksetId b) => ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b);
         public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
@@ -58,11 +57,8 @@ namespace Autodesk.Revit.DB
 
     public enum CategoryType
     {
-        Invalid,
         Model,
-        Annotation,
-        Internal,
-        AnalyticalModel
+        Annotation
     }
 
     public class Category
@@ -104,11 +100,7 @@ namespace Autodesk.Revit.DB
 
     public enum StorageType
     {
-        None,
-        Integer,
-        Double,
-        String,
-        ElementId
+        String
     }
 
     public class Definition
@@ -231,16 +223,11 @@ namespace Autodesk.Revit.DB
         public XYZ Point { get; }
     }
 
-    /// <summary>A model or detail line, arc or spline; the stand-in makes detail curves (Create.NewDetailCurve).</summary>
+    /// <summary>A model or detail line, arc or spline.</summary>
     public abstract class CurveElement : Element
     {
         internal CurveElement(Document document, Curve curve) : base(document, "Lines") { GeometryCurve = curve; }
         public Curve GeometryCurve { get; }
-    }
-
-    public class DetailCurve : CurveElement
-    {
-        internal DetailCurve(Document document, Curve curve) : base(document, curve) { }
     }
 
     public class Grid : Element
@@ -278,15 +265,10 @@ namespace Autodesk.Revit.DB
 
     public enum FamilyInstanceReferenceType
     {
-        CenterLeftRight,
-        CenterFrontBack,
-        CenterElevation,
         Left,
         Right,
         Front,
-        Back,
-        Bottom,
-        Top
+        Back
     }
 
     /// <summary>
@@ -427,14 +409,12 @@ namespace Autodesk.Revit.DB
 
     public class Dimension : Element
     {
-        internal Dimension(Document document, View view, Line line, ReferenceArray references) : base(document, string.Empty)
+        internal Dimension(Document document, Line line, ReferenceArray references) : base(document, string.Empty)
         {
-            View = view;
             Curve = line;
             References = references;
         }
 
-        public View View { get; }
         public Curve Curve { get; }
         public ReferenceArray References { get; }
         public DimensionType DimensionType { get; internal set; }
@@ -474,10 +454,6 @@ namespace Autodesk.Revit.DB.Structure
     public enum StructuralType
     {
         NonStructural,
-        Beam,
-        Brace,
-        Column,
-        Footing,
-        UnknownFraming
+        Column
     }
 }

@@ -48,7 +48,6 @@ namespace Autodesk.Revit.DB
 
     public class IntersectionResult
     {
-        public XYZ XYZPoint { get; internal set; }
         public double Parameter { get; internal set; }
         public double Distance { get; internal set; }
     }
@@ -81,7 +80,7 @@ namespace Autodesk.Revit.DB
         {
             double t = Math.Max(0, Math.Min(Length, (point - _start).DotProduct(Direction)));
             XYZ nearest = Evaluate(t, false);
-            return new IntersectionResult { XYZPoint = nearest, Parameter = t, Distance = nearest.DistanceTo(point) };
+            return new IntersectionResult { Parameter = t, Distance = nearest.DistanceTo(point) };
         }
     }
 

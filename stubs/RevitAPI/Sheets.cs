@@ -45,10 +45,13 @@ namespace Autodesk.Revit.DB
             Document.Modify(() => _revisionIds = projectRevisionIds.ToList(), () => _revisionIds = old);
         }
 
+        /// <summary>The new sheet gets the first number "A" + n, from the count of sheets up, that no other sheet has.</summary>
         public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
         {
             var sheet = new ViewSheet(document);
-            sheet.SheetNumber = "A" + document.OfType<ViewSheet>().Count();
+            int n = document.OfType<ViewSheet>().Count();
+            while (document.OfType<ViewSheet>().Any(s => s.SheetNumber == "A" + n)) n++;
+            sheet.SheetNumber = "A" + n;
             if (document.GetElement(titleBlockTypeId) is FamilySymbol titleBlock)
                 new FamilyInstance(document, titleBlock, new XYZ(841 / 304.8 / 2, 594 / 304.8 / 2, 0), 841 / 304.8, 594 / 304.8, sheet);
             return sheet;

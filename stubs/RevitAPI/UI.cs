@@ -51,39 +51,21 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public Selection.Selection Selection { get; } = new Selection.Selection();
 
-        public View ActiveView
-        {
-            get { return Document.ActiveView; }
-            set { Document.ActiveView = value; }
-        }
-
-        public void RequestViewChange(View view) => ActiveView = view;
+        public void RequestViewChange(View view) => Document.ActiveView = view;
     }
 
     [Flags]
     public enum TaskDialogCommonButtons
     {
-        None = 0,
-        Ok = 1,
-        Yes = 2,
-        No = 4,
-        Cancel = 8,
-        Retry = 16,
-        Close = 32
+        Ok = 1
     }
 
     public enum TaskDialogResult
     {
-        None = 0,
-        Ok = 1,
-        Cancel = 2,
-        Retry = 4,
-        Yes = 6,
-        No = 7,
-        Close = 8
+        None = 0
     }
 
-    /// <summary>Prints its text to the console and answers with its first button.</summary>
+    /// <summary>Prints its text to the console; nothing reads the answer, so it is always None.</summary>
     public class TaskDialog
     {
         public TaskDialog(string title) { Title = title; }
@@ -91,16 +73,11 @@ namespace Autodesk.Revit.UI
         public string Title { get; set; }
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
-        public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.Ok;
+        public TaskDialogCommonButtons CommonButtons { get; set; }
 
         public TaskDialogResult Show()
         {
             Console.WriteLine("[TaskDialog] " + Title + ": " + MainInstruction + (string.IsNullOrEmpty(MainContent) ? "" : "\n" + MainContent));
-            foreach (TaskDialogCommonButtons b in Enum.GetValues(typeof(TaskDialogCommonButtons)))
-            {
-                if (b != TaskDialogCommonButtons.None && CommonButtons.HasFlag(b))
-                    return (TaskDialogResult)Enum.Parse(typeof(TaskDialogResult), b.ToString());
-            }
             return TaskDialogResult.None;
         }
 
@@ -117,9 +94,6 @@ namespace Autodesk.Revit.UI
     public class UIControlledApplication
     {
         private readonly Dictionary<string, List<RibbonPanel>> _tabs = new Dictionary<string, List<RibbonPanel>>();
-
-        /// <summary>Stand-in only: the names of the tabs created so far.</summary>
-        public IEnumerable<string> RibbonTabNames => _tabs.Keys;
 
         public void CreateRibbonTab(string tabName)
         {
@@ -144,50 +118,26 @@ namespace Autodesk.Revit.UI
 
         public string Name { get; }
 
-        public RibbonItem AddItem(RibbonItemData itemData)
-        {
-            var button = new PushButton((PushButtonData)itemData);
-            Items.Add(button);
-            return button;
-        }
-
-        public IList<RibbonItem> GetItems() => Items.ToList();
-
-        private List<RibbonItem> Items { get; } = new List<RibbonItem>();
+        /// <summary>Nothing here shows the ribbon, so the button is made and not kept.</summary>
+        public RibbonItem AddItem(RibbonItemData itemData) => new PushButton();
     }
 
     public abstract class RibbonItemData
     {
-        protected RibbonItemData(string name, string text) { Name = name; Text = text; }
-        public string Name { get; }
-        public string Text { get; set; }
     }
 
     public class PushButtonData : RibbonItemData
     {
-        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
-        {
-            AssemblyName = assemblyName;
-            ClassName = className;
-        }
-
-        public string AssemblyName { get; set; }
-        public string ClassName { get; set; }
+        public PushButtonData(string name, string text, string assemblyName, string className) { }
     }
 
     public abstract class RibbonItem
     {
-        protected RibbonItem(string name) { Name = name; }
-        public string Name { get; }
         public string ToolTip { get; set; }
     }
 
     public class PushButton : RibbonItem
     {
-        internal PushButton(PushButtonData data) : base(data.Name) { ClassName = data.ClassName; }
-
-        public string ClassName { get; set; }
-
         public ImageSource Image { get; set; }
         public ImageSource LargeImage { get; set; }
     }
@@ -200,10 +150,7 @@ namespace Autodesk.Revit.UI
 
     public enum ExternalEventRequest
     {
-        Accepted,
-        Pending,
-        Denied,
-        TimedOut
+        Accepted
     }
 
     /// <summary>Raise runs the handler at once on the running application, as Revit does when it next has the API context.</summary>
@@ -227,25 +174,16 @@ namespace Autodesk.Revit.UI.Selection
 {
     public enum ObjectType
     {
-        Nothing,
-        Element,
-        PointOnElement,
-        Edge,
-        Face,
-        LinkedElement,
-        Subelement
+        Element
     }
 
     public enum PickBoxStyle
     {
-        Crossing,
-        Enclosing,
         Directional
     }
 
     public class PickedBox
     {
-        internal PickedBox(XYZ min, XYZ max) { Min = min; Max = max; }
         public XYZ Min { get; }
         public XYZ Max { get; }
     }
@@ -265,17 +203,9 @@ namespace Autodesk.Revit.UI.Selection
         private readonly Queue<IList<Element>> _presetPicks = new Queue<IList<Element>>();
         private ICollection<ElementId> _selected = new List<ElementId>();
 
-        private readonly Queue<PickedBox> _presetBoxes = new Queue<PickedBox>();
-
-        /// <summary>Stand-in only: the rectangle the user will draw in the next PickBox.</summary>
-        public void PresetBox(XYZ min, XYZ max) => _presetBoxes.Enqueue(new PickedBox(min, max));
-
-        public PickedBox PickBox(PickBoxStyle style, string statusPrompt)
-        {
-            if (_presetBoxes.Count == 0)
-                throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
-            return _presetBoxes.Dequeue();
-        }
+        /// <summary>No rectangle is preset here, so the pick ends as Esc does.</summary>
+        public PickedBox PickBox(PickBoxStyle style, string statusPrompt) =>
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
 
         /// <summary>Stand-in only: the elements the user will click in the next pick.</summary>
         public void PresetPick(params Element[] elements) => _presetPicks.Enqueue(elements);

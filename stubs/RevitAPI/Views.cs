@@ -6,7 +6,6 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewType
     {
-        Undefined,
         FloorPlan,
         CeilingPlan,
         Elevation,
@@ -29,7 +28,6 @@ namespace Autodesk.Revit.DB
 
     public enum ViewFamily
     {
-        Invalid,
         ThreeDimensional
     }
 
@@ -42,8 +40,6 @@ namespace Autodesk.Revit.DB
 
     public enum DisplayStyle
     {
-        Undefined,
-        Wireframe,
         HLR,
         Shading
     }
@@ -147,15 +143,12 @@ namespace Autodesk.Revit.DB
         public byte Blue { get; }
     }
 
+    /// <summary>Nothing here draws, so the settings are taken and not kept.</summary>
     public class OverrideGraphicSettings
     {
-        public Color ProjectionLineColor { get; private set; }
-        public Color SurfaceForegroundPatternColor { get; private set; }
-        public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
-
-        public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) { SurfaceForegroundPatternId = fillPatternId; return this; }
+        public OverrideGraphicSettings SetProjectionLineColor(Color color) => this;
+        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) => this;
+        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) => this;
     }
 
     public class FillPattern
@@ -178,7 +171,6 @@ namespace Autodesk.Revit.DB
 
     public enum WorksetKind
     {
-        OtherWorkset,
         UserWorkset
     }
 

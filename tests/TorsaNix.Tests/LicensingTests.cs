@@ -28,8 +28,9 @@ namespace TorsaNix.Tests
             File.Delete(CacheFile);
         }
 
+        // The key holds a "/", as some keys do: the client sends it escaped, and it is refused all the same.
         private static bool Validate(out string message) =>
-            LicenseClient.ValidateOnline("TEST-KEY", "HW", out _, out _, out _, out _, out message);
+            LicenseClient.ValidateOnline("TEST/KEY", "HW", out _, out _, out _, out _, out message);
 
         [Fact]
         public void The_license_server_refuses_validation_and_deactivation()

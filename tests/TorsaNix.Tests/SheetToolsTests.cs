@@ -38,7 +38,7 @@ namespace TorsaNix.Tests
             var legend = View("Legend", ViewType.Legend);
             var schedule = Add(_doc, () => ViewSchedule.CreateSchedule(_doc, new ElementId(BuiltInCategory.OST_Walls)));
             var s1 = Sheet("A101");
-            var s2 = Sheet("A102");
+            var s2 = Sheet("A3"); // the number the first copy gets unless it looks for a free one
             Place(s1, View("Plan 1"), 1, 1);
             Place(s1, legend, 2, 0.5);
             Place(s2, View("Plan 2"), 1.2, 0.9);
@@ -49,7 +49,7 @@ namespace TorsaNix.Tests
 
             Assert.Empty(_failed);
             var copies = CmdDuplicateSheetsWithViews.AllSheets(_doc).Where(s => s.SheetNumber.EndsWith("-C")).OrderBy(s => s.SheetNumber).ToList();
-            Assert.Equal(new[] { "A101-C Sheet A101", "A102-C Sheet A102" }, copies.Select(s => s.SheetNumber + " " + s.Name));
+            Assert.Equal(new[] { "A101-C Sheet A101", "A3-C Sheet A3" }, copies.Select(s => s.SheetNumber + " " + s.Name));
             Assert.All(copies, c => Assert.Equal(_titleBlock.Id, CmdDuplicateSheetsWithViews.TitleBlockOf(_doc, c).GetTypeId()));
             Assert.Equal(new[] { "Legend @ 2,0.5", "Plan 1-C @ 1,1" }, PlacedOn(copies[0]));
             Assert.Equal(new[] { "Legend @ 2,0.5", "Plan 2-C @ 1.2,0.9" }, PlacedOn(copies[1]));
