@@ -203,6 +203,14 @@ namespace TorsaNix.Commands
             {
                 t.Start();
 
+                // Every grid first takes a unique temporary name, so a new name still held by
+                // another grid of the set (labels reordered, say) is free when its turn comes.
+                var oldNames = grids.Select(g => g.Name).ToList();
+                foreach (var g in grids)
+                {
+                    try { g.Name = Guid.NewGuid().ToString("N"); } catch { }
+                }
+
                 for (int i = 0; i < grids.Count; i++)
                 {
                     var g = grids[i];
@@ -238,6 +246,8 @@ namespace TorsaNix.Commands
                     }
                     catch (Exception ex)
                     {
+                        // A grid that can't take its new name gets its old one back.
+                        try { g.Name = oldNames[i]; } catch { }
                         failed.Add($"{g.Id}: {ex.Message}");
                     }
                 }

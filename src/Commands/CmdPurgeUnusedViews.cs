@@ -2,8 +2,9 @@
  * Lists views that appear on no sheet, grouped by view type, lets the user choose which to delete,
  * and deletes them in one transaction. A set of ids for everything placed on sheets is built
  * first, including schedules through their sheet instances. Views are then filtered against that
- * set and against browser, internal, sheet and template types. The chosen ids come back from the
- * dialog, and each deletion is either counted or recorded as a failure without stopping the rest.
+ * set, directly and through their dependants, and against browser, internal, sheet and template
+ * types. The chosen ids come back from the dialog, and each deletion is either counted or
+ * recorded as a failure without stopping the rest.
  */
 using System;
 using System.Collections.Generic;
@@ -64,6 +65,9 @@ namespace TorsaNix.Commands
 
                 if (v.IsTemplate) continue;
                 if (placedOrSheeted.Contains(v.Id)) continue;
+                // Deleting a view deletes its dependent and callout views too, so a view whose
+                // dependants include a view in use is kept as well.
+                if (v.GetDependentElements(null).Any(placedOrSheeted.Contains)) continue;
 
                 candidates.Add(v);
             }

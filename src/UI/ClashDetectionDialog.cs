@@ -88,8 +88,9 @@ namespace TorsaNix.UI
         /// </summary>
         private List<ClashRecord> _results = new List<ClashRecord>();
         /// <summary>
-        /// Maps ClashRecord.Key to the status read from a JSON file. Every load clears it first,
-        /// and results whose key is absent keep their current status.
+        /// Maps ClashRecord.Key to the status read from a JSON file, and to each shown result's
+        /// status when a run starts. Every load clears it first, and results whose key is absent
+        /// keep their current status.
         /// </summary>
         private readonly Dictionary<string, ClashStatus> _statusMap = new Dictionary<string, ClashStatus>();
 
@@ -959,6 +960,9 @@ namespace TorsaNix.UI
             var cats = CollectHostCategories(_doc);
             _catsAAvail.Clear(); foreach (var c in cats) _catsAAvail.Add(c);
             _catsBAvail.Clear(); foreach (var c in cats) _catsBAvail.Add(c);
+            // The chosen lists start empty, before LoadSettingsSafe restores the saved ones.
+            _catsAChosen.Clear();
+            _catsBChosen.Clear();
 
             try
             {
@@ -981,9 +985,6 @@ namespace TorsaNix.UI
                 _color1 = new Color(255, 0, 0);
                 _color2 = new Color(0, 0, 255);
             }
-
-            _catsAChosen.Clear();
-            _catsBChosen.Clear();
         }
 
         /// <summary>
@@ -1674,6 +1675,10 @@ namespace TorsaNix.UI
                 try { _dlg.Topmost = true; } catch { }
 
                 var list = _dlg.RunClashEngine(app, _distanceFeet, _rule, _includeHost, _includeLinks, _worksetId, _specA, _specB);
+
+                // Statuses shown in the grid, edits included, go into the map before it is applied.
+                foreach (var old in _dlg._results)
+                    _dlg._statusMap[old.Key] = old.Status;
 
                 foreach (var rec in list)
                 {

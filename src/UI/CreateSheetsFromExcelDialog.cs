@@ -264,10 +264,12 @@ namespace TorsaNix.UI
                     missing,             // Local
                     missing              // CorruptLoad
                 });
+                Marshal.ReleaseComObject(workbooks);
 
                 object sheets = workbook.GetType().InvokeMember("Sheets", BindingFlags.GetProperty, null, workbook, null);
                 // Excel collections are 1-based, so index 1 is the first tab in workbook order.
                 sheet = sheets.GetType().InvokeMember("Item", BindingFlags.GetProperty, null, sheets, new object[] { 1 });   // first sheet
+                Marshal.ReleaseComObject(sheets);
 
                 // UsedRange spans only the block Excel counts as used, and later Cells lookups are
                 // relative to its top-left cell; if the data starts in column B, column 1 here
@@ -281,6 +283,7 @@ namespace TorsaNix.UI
                 // Read row count from UsedRange
                 object rows = usedRange.GetType().InvokeMember("Rows", BindingFlags.GetProperty, null, usedRange, null);
                 int rowCount = (int)rows.GetType().InvokeMember("Count", BindingFlags.GetProperty, null, rows, null);
+                Marshal.ReleaseComObject(rows);
                 // Guard against bogus/huge rowCount
                 if (rowCount > 10000) rowCount = 10000;
 
@@ -362,10 +365,11 @@ namespace TorsaNix.UI
                         continue;
                     }
 
-                    // Project duplicate names
+                    // Project duplicate names; the row's number, reserved above, is freed again.
                     if (existingNames.Contains(sheetName))
                     {
                         result.DuplicateNames.Add(sheetName);
+                        existingNumbers.Remove(sheetNumber);
                         continue;
                     }
 

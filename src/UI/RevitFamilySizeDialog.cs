@@ -210,7 +210,6 @@ _searchBox = searchBox;
             // with a materialised list.
             _grid.ItemsSource = GetSortedRows(_allRows);
 
-            panel.Children.Add(_grid);
             // ---------------- FOOTER ----------------
             var footer = new StackPanel
             {
@@ -230,6 +229,8 @@ _searchBox = searchBox;
 
             DockPanel.SetDock(footer, Dock.Bottom);
             panel.Children.Add(footer);
+            // The grid is the panel's last child, so it fills the space between header and footer.
+            panel.Children.Add(_grid);
 
             Content = panel;
             // The first summary covers all rows, matching the unfiltered grid.
@@ -506,7 +507,9 @@ _searchBox = searchBox;
             try
             {
                 // All deletions share one transaction and are committed together. The inner catch
-                // lets one failing element be skipped without abandoning the others.
+                // lets one failing element be skipped without abandoning the others; its row stays
+                // listed and checked.
+                var deleted = new List<CmdRevitFamilySize.FamilySizeRow>();
                 using (Transaction t = new Transaction(_doc, "Delete Selected Families"))
                 {
                     t.Start();
@@ -515,6 +518,7 @@ _searchBox = searchBox;
                         try
                         {
                             _doc.Delete(row.Id);
+                            deleted.Add(row);
                         }
                         catch
                         {
@@ -524,7 +528,7 @@ _searchBox = searchBox;
                     t.Commit();
                 }
 
-                foreach (var row in selected)
+                foreach (var row in deleted)
                 {
                     _allRows.Remove(row);
                     _selectedRows.Remove(row);

@@ -185,6 +185,13 @@ namespace Autodesk.Revit.DB
 
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => null;
 
+        /// <summary>
+        /// The elements Revit deletes with this one: those owned by it as their view, and the views
+        /// duplicated from it as dependents. No filter is modelled here, so it is always null.
+        /// </summary>
+        public IList<ElementId> GetDependentElements(ElementFilter filter) =>
+            Document.Elements.Where(e => e.OwnerViewId == Id || (e as View)?.PrimaryViewId == Id).Select(e => e.Id).ToList();
+
         private Dictionary<string, Parameter> GetParameters() => new Dictionary<string, Parameter>
         {
             { "Name", new Parameter("Name", () => Name, v => Name = v) }

@@ -63,18 +63,27 @@ namespace Autodesk.Revit.DB
         public XYZ ViewDirection { get; internal set; } = XYZ.BasisZ;
         public XYZ UpDirection { get; internal set; } = XYZ.BasisY;
         public XYZ RightDirection => UpDirection.CrossProduct(ViewDirection);
+        internal ElementId PrimaryViewId { get; private set; }
         public override Category Category => Category.GetCategory(Document, BuiltInCategory.OST_Views);
 
         public bool CanViewBeDuplicated(ViewDuplicateOption duplicateOption) =>
             !IsTemplate && ViewType != ViewType.DrawingSheet && ViewType != ViewType.Schedule
             && !(duplicateOption == ViewDuplicateOption.AsDependent && ViewType == ViewType.Legend);
 
-        /// <summary>A copy of the same type named "&lt;name&gt; Copy 1"; detailing is not modelled here.</summary>
+        /// <summary>
+        /// A copy of the same type named "&lt;name&gt; Copy 1", a dependent of this view with
+        /// AsDependent; detailing is not modelled here.
+        /// </summary>
         public ElementId Duplicate(ViewDuplicateOption duplicateOption)
         {
             if (!CanViewBeDuplicated(duplicateOption))
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view cannot be duplicated with this option.");
-            return new View(Document, Name + " Copy 1", ViewType) { ViewDirection = ViewDirection, UpDirection = UpDirection }.Id;
+            return new View(Document, Name + " Copy 1", ViewType)
+            {
+                ViewDirection = ViewDirection,
+                UpDirection = UpDirection,
+                PrimaryViewId = duplicateOption == ViewDuplicateOption.AsDependent ? Id : null
+            }.Id;
         }
 
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
@@ -201,6 +210,10 @@ namespace Autodesk.Revit.DB
     }
 
     public abstract class FilterRule
+    {
+    }
+
+    public abstract class ElementFilter
     {
     }
 }
