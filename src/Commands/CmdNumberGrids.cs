@@ -246,9 +246,22 @@ namespace TorsaNix.Commands
                     }
                     catch (Exception ex)
                     {
-                        // A grid that can't take its new name gets its old one back.
-                        try { g.Name = oldNames[i]; } catch { }
                         failed.Add($"{g.Id}: {ex.Message}");
+                        // A grid that can't take its new name gets its old one back. An earlier
+                        // grid of the set that took that name gives it up and gets its own old
+                        // one back, and so on, so no grid keeps a temporary name.
+                        for (int k = i; k >= 0; )
+                        {
+                            int holder = grids.FindIndex(x => x.Name == oldNames[k]);
+                            if (holder >= 0)
+                            {
+                                try { grids[holder].Name = Guid.NewGuid().ToString("N"); } catch { }
+                                changed--;
+                                failed.Add($"{grids[holder].Id}: gave its new name back to {grids[k].Id}");
+                            }
+                            try { grids[k].Name = oldNames[k]; } catch { }
+                            k = holder;
+                        }
                     }
                 }
 
