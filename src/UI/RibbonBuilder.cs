@@ -27,8 +27,8 @@ namespace TorsaNix.UI
 
             // Reuses a panel already on the tab with that name; otherwise it creates one, so the
             // buttons always land in a single panel.
-            var panel = app.GetRibbonPanels(TabName).FirstOrDefault(p => p.Name == "TorsaNix")
-                        ?? app.CreateRibbonPanel(TabName, "TorsaNix");
+            var panel = app.GetRibbonPanels(TabName).FirstOrDefault(p => p.Name == PanelName)
+                        ?? app.CreateRibbonPanel(TabName, PanelName);
 
             // Revit loads each command from this file path by full class name when the button is
             // clicked, so every button here points at this same assembly.
