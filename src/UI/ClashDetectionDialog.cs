@@ -19,7 +19,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using TorsaNix.UI;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
@@ -245,7 +244,7 @@ namespace TorsaNix.UI
                         // The tolerance equals 1/304.8 feet, which is 1 mm under the same 304.8
                         // factor used for the distance field. With 10 mm entered, gaps from 9 mm
                         // to 11 mm count as equal.
-                        case CompareRule.Equal: hit = Math.Abs(gap - distanceFeet) <= 0.0032808398950131233; break;
+                        case CompareRule.Equal: hit = Math.Abs(gap - distanceFeet) <= 1 / 304.8; break;
                         default: hit = false; break;
                     }
 
@@ -1062,10 +1061,10 @@ namespace TorsaNix.UI
                                      string.Equals(x.Name, "Clashes", StringComparison.OrdinalIgnoreCase));
             if (vft == null)
             {
-                var basest = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
+                var baseType = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
                                  .FirstOrDefault(x => x.ViewFamily == ViewFamily.ThreeDimensional);
-                if (basest == null) return null;
-                vft = basest.Duplicate("Clashes") as ViewFamilyType;
+                if (baseType == null) return null;
+                vft = baseType.Duplicate("Clashes") as ViewFamilyType;
             }
             return View3D.CreateIsometric(doc, vft.Id);
         }
@@ -1731,7 +1730,7 @@ internal void ExportClashResults(UIApplication app)
     if (sfd.ShowDialog() != true) return;
 
     var csv = BuildCsv(_results);
-    System.IO.File.WriteAllText(sfd.FileName, csv, System.Text.Encoding.UTF8);
+    File.WriteAllText(sfd.FileName, csv, Encoding.UTF8);
 
     TaskDialog.Show("Export",
         "Report exported to:\n" + sfd.FileName +
@@ -1889,7 +1888,7 @@ internal void ExportClashResults(UIApplication app)
         /// </summary>
         private static string BuildCsv(List<ClashRecord> rows)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine("Index,AId,ACategory,ALinkName,BId,BCategory,BLinkName,DistanceMm,Status,Assign");
             for (int i = 0; i < rows.Count; i++)
             {
@@ -1915,7 +1914,7 @@ internal void ExportClashResults(UIApplication app)
 	/// </summary>
 	internal string BuildStatusJson(List<ClashStatusRecord> list)
 	{
-	    var sb = new System.Text.StringBuilder();
+	    var sb = new StringBuilder();
 	    sb.AppendLine("{");
 	    for (int i = 0; i < list.Count; i++)
 	    {
@@ -1949,10 +1948,10 @@ internal void ExportClashResults(UIApplication app)
             try
             {
                 if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return;
-                var bytes = File.ReadAllLines(path);
-                for (int i = 0; i < bytes.Length; i++)
+                var lines = File.ReadAllLines(path);
+                for (int i = 0; i < lines.Length; i++)
                 {
-                    var ln = bytes[i].Trim();
+                    var ln = lines[i].Trim();
                     if (!ln.StartsWith("\"")) continue;
                     var kv = ln.Split(':');
                     if (kv.Length < 2) continue;
@@ -2000,8 +1999,7 @@ internal static List<string> CollectHostCategories(Document doc)
     {
     }
 
-    var list = names.OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToList();
-    return list;
+    return names.OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToList();
 }
 
         /// <summary>
