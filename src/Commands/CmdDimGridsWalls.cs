@@ -6,6 +6,7 @@
  * average of their upper endpoints, and is created in one transaction.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -38,8 +39,8 @@ namespace TorsaNix.Commands
                 // into Cancelled.
                 var refs = uiDoc.Selection.PickObjects(ObjectType.Element, new GridOrWallSelectionFilter(), "Select Grids and/or Walls to dimension.");
 
-                var grids = new System.Collections.Generic.List<Grid>();
-                var walls = new System.Collections.Generic.List<Wall>();
+                var grids = new List<Grid>();
+                var walls = new List<Wall>();
 
                 foreach (var r in refs)
                 {
@@ -58,7 +59,7 @@ namespace TorsaNix.Commands
 
                 // Grids are read before walls, so refLine is the first grid if any grid was picked
                 // and otherwise the first wall; its direction is therefore dirs[0].
-                var dirs = new System.Collections.Generic.List<XYZ>();
+                var dirs = new List<XYZ>();
                 Line refLine = null;
 
                 foreach (var g in grids)
@@ -98,7 +99,7 @@ namespace TorsaNix.Commands
 
                 // For each element, the endpoint further along the view's up direction is kept; on
                 // a tie the start point wins.
-                System.Collections.Generic.List<XYZ> headPts = new System.Collections.Generic.List<XYZ>();
+                List<XYZ> headPts = new List<XYZ>();
                 foreach (var g in grids)
                 {
                     var gl = g.Curve as Line;
@@ -145,7 +146,7 @@ namespace TorsaNix.Commands
                 using (var t = new Transaction(doc, "BIMQ - Dimension Grids & Walls (Wall Centerline)"))
                 {
                     t.Start();
-                    Dimension dim = doc.Create.NewDimension(view, dimLine, refArray);
+                    doc.Create.NewDimension(view, dimLine, refArray);
                     t.Commit();
                 }
 
