@@ -26,20 +26,18 @@ namespace TorsaNix.UI
             }
         }
 
-        private readonly System.Collections.Generic.Dictionary<System.Windows.Controls.CheckBox,
-                    System.Collections.Generic.List<System.Windows.Controls.CheckBox>> _groupToChildren
-                    = new System.Collections.Generic.Dictionary<System.Windows.Controls.CheckBox,
-                      System.Collections.Generic.List<System.Windows.Controls.CheckBox>>();
+        private readonly Dictionary<CheckBox, List<CheckBox>> _groupToChildren
+                    = new Dictionary<CheckBox, List<CheckBox>>();
 
 
-        private readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<ViewInfo>> _groups;
+        private readonly Dictionary<string, List<ViewInfo>> _groups;
         private readonly CheckBox _selectAll = new CheckBox { Content = "Select All", Margin = new Thickness(6,6,6,12) };
         private readonly ScrollViewer _scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         private readonly StackPanel _stack = new StackPanel { Margin = new Thickness(8) };
 
         public ViewPurgeDialog(Dictionary<string, List<ViewInfo>> groups)
         {
-            _groups = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<ViewInfo>>();
+            _groups = new Dictionary<string, List<ViewInfo>>();
             foreach (var kvp in groups.OrderBy(k => k.Key))
                 _groups[kvp.Key] = kvp.Value;
             Title = "Purge Unused Views";
@@ -76,7 +74,7 @@ namespace TorsaNix.UI
 
 
                 var cbGroup = new CheckBox { Content = "Select All (this group)", Margin = new Thickness(0, 0, 0, 6) };
-                var groupChildren = new System.Collections.Generic.List<CheckBox>();
+                var groupChildren = new List<CheckBox>();
                 _groupToChildren[cbGroup] = groupChildren;
 
                 cbGroup.Checked += (s, e) => SetGroup(cbGroup, true);
@@ -125,9 +123,9 @@ namespace TorsaNix.UI
             }
         }
 
-        private void SetGroup(System.Windows.Controls.CheckBox group, bool state)
+        private void SetGroup(CheckBox group, bool state)
         {
-            System.Collections.Generic.List<System.Windows.Controls.CheckBox> children;
+            List<CheckBox> children;
             if (_groupToChildren.TryGetValue(group, out children))
             {
                 foreach (var child in children)
