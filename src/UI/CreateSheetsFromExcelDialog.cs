@@ -201,11 +201,11 @@ namespace TorsaNix.UI
         public CreateSheetsResult CreateSheets(Document doc)
         {
             if (string.IsNullOrWhiteSpace(_excelPath) || !File.Exists(_excelPath))
-                throw new System.InvalidOperationException("Please select a valid Excel file.");
+                throw new InvalidOperationException("Please select a valid Excel file.");
 
             var titleBlockTypeId = (_cbTitleBlocks.SelectedItem as ComboBoxItem)?.Tag as ElementId;
             if (titleBlockTypeId == null)
-                throw new System.InvalidOperationException("Please select a Title Block.");
+                throw new InvalidOperationException("Please select a Title Block.");
 
             // Block if the workbook is currently open (Excel creates ~$filename lock file)
             string directory = Path.GetDirectoryName(_excelPath);
@@ -215,7 +215,7 @@ namespace TorsaNix.UI
             string lockFile = Path.Combine(directory ?? string.Empty, "~$" + fileName);
             if (File.Exists(lockFile))
             {
-                throw new System.InvalidOperationException(
+                throw new InvalidOperationException(
                     "The selected Excel file is currently open in Excel.\n\n" +
                     "Please close the workbook (or close all Excel windows), then run the tool again.");
             }
@@ -233,7 +233,7 @@ namespace TorsaNix.UI
                 // GetTypeFromProgID returns null when the ProgID is not registered, which is taken
                 // here as Excel being absent.
                 if (excelType == null)
-                    throw new System.InvalidOperationException("Microsoft Excel is not installed.");
+                    throw new InvalidOperationException("Microsoft Excel is not installed.");
 
                 excelApp = Activator.CreateInstance(excelType);
                 // Keeps the hidden Excel instance from showing a window or stopping on prompts
@@ -242,7 +242,7 @@ namespace TorsaNix.UI
                 excelType.InvokeMember("DisplayAlerts", BindingFlags.SetProperty, null, excelApp, new object[] { false });
 
                 object workbooks = excelType.InvokeMember("Workbooks", BindingFlags.GetProperty, null, excelApp, null);
-                object missing = System.Type.Missing;
+                object missing = Type.Missing;
                 // Workbooks.Open takes positional arguments, so Type.Missing fills the slots left
                 // at their defaults; the file opens read-only and is not added to the recent-files
                 // list.
