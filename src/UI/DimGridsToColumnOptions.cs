@@ -3,16 +3,6 @@
  * direction, whether to include the column's own width or height, offsets in millimetres, which
  * side the dimension line goes on, and the dimension type by name.
  */
-using System.Windows;
-using System.Windows.Controls;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
-
-
-
-using Dimension = Autodesk.Revit.DB.Dimension;
-using FilterRule = Autodesk.Revit.DB.FilterRule;
-
 namespace TorsaNix.UI
 {
     public class DimGridsToColumnOptions
