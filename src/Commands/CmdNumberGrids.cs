@@ -197,8 +197,6 @@ namespace TorsaNix.Commands
             int changed = 0;
             var failed = new List<string>();
 
-            var paramName = BuiltInParameter.DATUM_TEXT;
-
             using (var t = new Transaction(doc, "BIMQ - Number Grid"))
             {
                 t.Start();
@@ -236,7 +234,7 @@ namespace TorsaNix.Commands
                     {
                         // The datum text parameter is set when it holds a string; otherwise the
                         // element name is set directly.
-                        var p = g.get_Parameter(paramName);
+                        var p = g.get_Parameter(BuiltInParameter.DATUM_TEXT);
                         if (p != null && p.StorageType == StorageType.String)
                             p.Set(newName);
                         else
@@ -277,7 +275,7 @@ namespace TorsaNix.Commands
         /// </summary>
         internal static Result ShowSummary(string title, string counts, List<string> failed)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine(counts);
             if (failed.Count > 0)
             {
